@@ -1,0 +1,75 @@
+using System.Runtime.CompilerServices;
+
+namespace ObreVia.Core.DocumentTasks;
+
+public abstract class DocumentTaskAbstract<T> : IDocumentTask where T : class
+{
+    protected CancellationToken cancellationToken;
+    private CancellationTokenSource privateTokenSource;
+
+    public DocumentTaskAbstract(T taskObject, CancellationToken cancellationToken)
+    {
+        this.TaskObject = taskObject;
+        this.privateTokenSource = new CancellationTokenSource();
+        this.cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(privateTokenSource.Token, cancellationToken).Token;
+        CompletitionWaitHandler = new ManualResetEventSlim(false);
+    }
+
+    public async Task ExecuteTaskAsync()
+    {
+        try
+        {
+            TaskStartedAction?.Invoke();
+            bool success = await ExecuteTaskInternalAsync().ConfigureAwait(false);
+            this.Success = success;
+        }
+        catch (Exception x)
+        {
+            OnException(x);
+        }
+        finally
+        {
+            CompletitionWaitHandler.Set();
+            TaskCompleteAction?.Invoke(this.Success);
+
+            try
+            {
+                var task = Task.Run(() =>
+                {
+                    this.Finally();
+                });
+            }
+            catch
+            {
+            }
+        }
+    }
+
+
+    public virtual void OnException(Exception x)
+    {
+        throw x;
+    }
+
+    public virtual void Finally()
+    {
+    }
+
+    public void Cancel()
+    {
+        this.privateTokenSource.Cancel();
+    }
+
+    protected abstract Task<bool> ExecuteTaskInternalAsync();
+
+    public ManualResetEventSlim CompletitionWaitHandler { get; private set; }
+    public bool Success { get; private set; }
+
+    protected T TaskObject { get; private set; }
+
+    protected Action<ulong>? DownloadBytesReportAction { get; set; }
+
+    protected Action? TaskStartedAction { get; set; }
+
+    protected Action<bool>? TaskCompleteAction { get; set; }
+}
