@@ -10,8 +10,10 @@ using ObreVia.Core.API.Models.Results;
 using ObreVia.Core.API.Utils;
 using ObreVia.Core.API.Utils.Totp;
 using Microsoft.Win32.SafeHandles;
+using MimeTypes;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto.Digests;
+using OtpNet;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -54,8 +56,8 @@ namespace ObreVia.Core.API
         /// </summary>
         private static readonly int fileChunk = 10485760;
 
-        private static readonly string mediaServerRoot = "https://media.backend.example/";
-        private static readonly string serverRoot = "https://api.backend.example/";
+        private static readonly string mediaServerRoot = Environment.GetEnvironmentVariable("OBREVIA_MEDIA_URL") ?? "https://media.backend.example/";
+        private static readonly string serverRoot = Environment.GetEnvironmentVariable("OBREVIA_API_URL") ?? "https://api.backend.example/";
         private readonly CookieContainer _cookieJar = new CookieContainer();
 
         /// <summary>
