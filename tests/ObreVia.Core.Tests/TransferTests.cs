@@ -1,0 +1,132 @@
+using ObreVia.Core.API;
+using ObreVia.Core.API.Models.Results;
+using ObreVia.Core.DocumentTasks;
+
+namespace ObreVia.Core.Tests
+{
+    [Collection("backend")]
+    public class TransferTests
+    {
+        private const string CaseFolder = "Case 2026-001";
+        private const string ViewOnlyFolder = "Case 2026-002";
+        private readonly BackendFixture _fixture;
+
+        public TransferTests(BackendFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        private static void AssertSameTree(string expected, string actual)
+        {
+            var expectedFiles = Directory.GetFiles(expected, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(expected, f)).Order().ToList();
+            var actualFiles = Directory.GetFiles(actual, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(actual, f)).Order().ToList();
+            Assert.Equal(expectedFiles, actualFiles);
+            foreach (var file in expectedFiles)
+            {
+                Assert.Equal(File.ReadAllBytes(Path.Combine(expected, file)), File.ReadAllBytes(Path.Combine(actual, file)));
+            }
+        }
+
+        [Fact]
+        public async Task FolderTreeUploadsOnceAndNotIntoAViewOnlyFolder()
+        {
+            var (client, tenant) = await _fixture.SignInAsync();
+            var source = Path.Combine(BackendFixture.NewTempFolder(), "Upload " + Guid.NewGuid().ToString("N")[..8]);
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            var big = new byte[10 * 1024 * 1024 + 70000];
+            Random.Shared.NextBytes(big);
+            File.WriteAllBytes(Path.Combine(source, "big.bin"), big);
+            File.WriteAllText(Path.Combine(source, "sub", "note.txt"), "uploaded note");
+
+            var caseFolder = await BackendFixture.TopLevelAsync(client, tenant, CaseFolder);
+            var uploaded = await new DocumentUploader(tenant, client, CancellationToken.None).UploadToFolder(caseFolder, source);
+            Assert.Equal(TaskStatuses.Complete, uploaded.Status);
+
+            var remote = await BackendFixture.ChildAsync(client, caseFolder, Path.GetFileName(source));
+            var target = BackendFixture.NewTempFolder();
+            var back = await new DocumentDownloader(client, remote, CancellationToken.None).DownloadAsync(target);
+            Assert.Equal(TaskStatuses.Complete, back.Status);
+            AssertSameTree(source, Path.Combine(target, remote.Name));
+
+            var documents = _fixture.Backend.Documents.Count;
+            var again = await new DocumentUploader(tenant, client, CancellationToken.None).UploadToFolder(caseFolder, source);
+            Assert.Equal(TaskStatuses.Complete, again.Status);
+            Assert.Equal(documents, _fixture.Backend.Documents.Count);
+
+            var viewOnly = await BackendFixture.TopLevelAsync(client, tenant, ViewOnlyFolder);
+            var refused = await new DocumentUploader(tenant, client, CancellationToken.None).UploadToFolder(viewOnly, source);
+            Assert.Equal(TaskStatuses.CompleteWithIssues, refused.Status);
+            Assert.Contains(source, refused.Info);
+            Assert.Equal(documents, _fixture.Backend.Documents.Count);
+        }
+
+        [Fact]
+        public async Task DownloadsBringFoldersAndFilesBackByteForByte()
+        {
+            var (client, tenant) = await _fixture.SignInAsync();
+            var caseFolder = await BackendFixture.TopLevelAsync(client, tenant, CaseFolder);
+            var target = BackendFixture.NewTempFolder();
+            var result = await new DocumentDownloader(client, caseFolder, CancellationToken.None).DownloadAsync(target);
+            Assert.Equal(TaskStatuses.Complete, result.Status);
+            var local = Path.Combine(target, CaseFolder);
+            // tip-off.txt was submitted anonymously and opens with the tenant's anonymous key.
+            foreach (var name in new[] { "scan-archive.bin", "photo.png", "interview.mp4", "tip-off.txt" })
+            {
+                Assert.Equal(_fixture.SeedContent(name), File.ReadAllBytes(Path.Combine(local, name)));
+            }
+            Assert.Equal(_fixture.SeedContent("notes.txt"), File.ReadAllBytes(Path.Combine(local, "Evidence", "notes.txt")));
+
+            var single = await BackendFixture.ChildAsync(client, caseFolder, "photo.png");
+            var singleTarget = BackendFixture.NewTempFolder();
+            Assert.Equal(TaskStatuses.Complete, (await new DocumentDownloader(client, single, CancellationToken.None).DownloadAsync(singleTarget)).Status);
+            Assert.Equal(_fixture.SeedContent("photo.png"), File.ReadAllBytes(Path.Combine(singleTarget, "photo.png")));
+
+            var viewOnly = await BackendFixture.TopLevelAsync(client, tenant, ViewOnlyFolder);
+            var refused = await new DocumentDownloader(client, viewOnly, CancellationToken.None).DownloadAsync(target);
+            Assert.Equal(TaskStatuses.CompleteWithIssues, refused.Status);
+            Assert.False(File.Exists(Path.Combine(target, ViewOnlyFolder, "summary.txt")));
+        }
+
+        [Fact]
+        public async Task PartialDownloadIsResumedWhereItStopped()
+        {
+            var (client, tenant) = await _fixture.SignInAsync();
+            var caseFolder = await BackendFixture.TopLevelAsync(client, tenant, CaseFolder);
+            var big = await BackendFixture.ChildAsync(client, caseFolder, "scan-archive.bin");
+            var original = _fixture.SeedContent("scan-archive.bin");
+            var target = BackendFixture.NewTempFolder();
+            // Past the first 10 MiB file chunk, so the download starts again inside the second.
+            var partial = Path.Combine(target, $"{big.PhysicalDocument}.df_unconfirmed");
+            File.WriteAllBytes(partial, original[..(10485760 + 4096)]);
+
+            var result = await new DocumentDownloader(client, big, CancellationToken.None).DownloadAsync(target);
+            Assert.Equal(TaskStatuses.Complete, result.Status);
+            Assert.Equal(original, File.ReadAllBytes(Path.Combine(target, big.Name)));
+        }
+
+        [Fact]
+        public async Task DecryptedStreamReadsTheImage()
+        {
+            var (client, tenant) = await _fixture.SignInAsync();
+            var caseFolder = await BackendFixture.TopLevelAsync(client, tenant, CaseFolder);
+            var image = await BackendFixture.ChildAsync(client, caseFolder, "photo.png");
+
+            using var stream = new DecryptedDocumentStream(image, client);
+            using var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            Assert.Equal(_fixture.SeedContent("photo.png"), copy.ToArray());
+        }
+
+        [Fact]
+        public async Task MediaLinkServesTheVideo()
+        {
+            var (client, tenant) = await _fixture.SignInAsync();
+            var caseFolder = await BackendFixture.TopLevelAsync(client, tenant, CaseFolder);
+            var video = await BackendFixture.ChildAsync(client, caseFolder, "interview.mp4");
+
+            var url = await client.GetDocumentMediaUrl(video, CancellationToken.None);
+            using var http = new HttpClient();
+            Assert.Equal(_fixture.SeedContent("interview.mp4"), await http.GetByteArrayAsync(url));
+        }
+    }
+}
