@@ -3,7 +3,7 @@ using ObreVia.Core.DocumentTasks;
 using ObreVia.UI.Helpers;
 using ObreVia.UI.ViewModels;
 using ObreVia.UI.Views;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows;
@@ -118,6 +118,10 @@ namespace ObreVia.UI
         {
             if (_trayIcon == null)
                 return;
+
+            // A TaskbarIcon kept only as a resource is never shown by being in the visual tree,
+            // so it is created here by hand.
+            _trayIcon.ForceCreate();
         }
 
         private void OnLoginRequired()

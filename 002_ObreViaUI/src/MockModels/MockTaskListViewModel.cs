@@ -86,7 +86,7 @@ namespace ObreVia.UI.MockModels
             testFile = new Core.API.Models.Results.DocumentDownload()
             {
                 Name = "Test file name",
-                Type = Core.API.Models.Results.DocumentTypeEnum.File,
+                Type = Core.API.Models.Results.DocumentTypeEnum.file,
             };
             errors = new List<string>();
             infos = new List<string>();

@@ -16,11 +16,11 @@ namespace ObreVia.UI.ViewModels
 
         public CaseAttributeType Type => this.Attribute.Type;
 
-        public bool IsStringValue => this.Attribute.Type == CaseAttributeType.Text || this.Attribute.Type == CaseAttributeType.SearchList;
+        public bool IsStringValue => this.Attribute.Type == CaseAttributeType.Text || this.Attribute.Type == CaseAttributeType.CaseName;
 
-        public bool IsSelectionValue => this.Attribute.Type == CaseAttributeType.PickList || this.Attribute.Type == CaseAttributeType.External || this.Attribute.Type == CaseAttributeType.Lookup;
+        public bool IsSelectionValue => this.Attribute.Type == CaseAttributeType.Selection || this.Attribute.Type == CaseAttributeType.FileFormat || this.Attribute.Type == CaseAttributeType.AgencyName;
 
-        public bool IsCaseLevel => this.Attribute.Level == CaseAttributeLevel.Case;
+        public bool IsCaseLevel => this.Attribute.Level == CaseAttributeLevel.CaseLevel;
 
         public ICommand SearchCommand { get; set; }
 
@@ -135,7 +135,7 @@ namespace ObreVia.UI.ViewModels
             {
                 CaseAttributeType.Number => this.NumberValue == null ? null : this.NumberValue.ToString(),
                 CaseAttributeType.User => this.UserValue == null ? null : this.UserValue.ToString(),
-                CaseAttributeType.DateTime => this.DateValue == null ? null : this.DateValue.ToString(),
+                CaseAttributeType.Date => this.DateValue == null ? null : this.DateValue.ToString(),
                 _ => null
             };
         }

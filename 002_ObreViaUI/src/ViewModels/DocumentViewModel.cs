@@ -15,7 +15,7 @@ namespace ObreVia.UI.ViewModels
         [ObservableProperty]
         private bool isSelectedRow = false;
 
-        public bool IsFolder => Type == DocumentTypeEnum.Folder;
+        public bool IsFolder => Type == DocumentTypeEnum.folder;
         /// <summary>
         /// Dates from the current UTC year drop the year, so a 2024 upload in 2024 shows "Mar 05"
         /// and an older one shows "Mar 05 2023". The comparison uses UTC even when UploadDate is
@@ -41,7 +41,7 @@ namespace ObreVia.UI.ViewModels
                 // document-level ones. Only attributes that have a filter in the tenant's filter
                 // panel are included. TenantModel must be set before first read.
                 var caseAttributesToDisplay = CaseAttributeValues
-                    .Where(_ => _.Level == (IsCaseFolder ? CaseAttributeLevel.Case : CaseAttributeLevel.Document)
+                    .Where(_ => _.Level == (IsCaseFolder ? CaseAttributeLevel.CaseLevel : CaseAttributeLevel.ContentLevel)
                         && TenantModel.FiltersPanelViewModel.FiltersView.Any(fw => fw.Attribute.Id == _.Attribute));
 
                 return _caseAttributesValuesDictionary = AttributeValuesToString(caseAttributesToDisplay, true);
@@ -58,7 +58,7 @@ namespace ObreVia.UI.ViewModels
                 if (_nameForNavPanel != null) return _nameForNavPanel;
 
                 var caseAttributesToDisplay = CaseAttributeValues
-                    .Where(_ => _.Level == CaseAttributeLevel.Case
+                    .Where(_ => _.Level == CaseAttributeLevel.CaseLevel
                         && TenantModel.FiltersPanelViewModel.FiltersView.Any(fw => fw.Attribute.Id == _.Attribute));
 
                 var caseFolderAttributesDictionary = AttributeValuesToString(caseAttributesToDisplay, false);
@@ -86,7 +86,7 @@ namespace ObreVia.UI.ViewModels
         /// <summary>
         /// Keys are display names, so two attributes with the same DisplayName keep only the later
         /// value in Order. Values whose attribute is missing from the tenant model are dropped.
-        /// With skipCaseName set, the FolderName value is left out, because the grid already shows
+        /// With skipCaseName set, the CaseName value is left out, because the grid already shows
         /// the name.
         /// </summary>
         private Dictionary<string, string> AttributeValuesToString(IEnumerable<CaseAttributeValue> attributes, bool skipCaseName = false)
@@ -98,14 +98,14 @@ namespace ObreVia.UI.ViewModels
                           .Where(_ => _.attr != null)
                           .OrderBy(_ => _.attr.Order))
             {
-                if (combo.cav.Type == CaseAttributeType.FolderName && skipCaseName) continue;
+                if (combo.cav.Type == CaseAttributeType.CaseName && skipCaseName) continue;
 
                 var caseAttributeValue = combo.cav;
 
                 switch (caseAttributeValue.Type)
                 {
                     case CaseAttributeType.Text:
-                    case CaseAttributeType.FolderName:
+                    case CaseAttributeType.CaseName:
                         if (String.IsNullOrWhiteSpace(caseAttributeValue.StringValue)) continue;
                         dictionary[combo.attr.DisplayName] = caseAttributeValue.StringValue;
                         // Handled types continue the loop and never reach the selection-list
@@ -124,7 +124,7 @@ namespace ObreVia.UI.ViewModels
                         dictionary[combo.attr.DisplayName] = caseAttributeValue.DateValue.Value.ToString("dd/MM/yyyy");
                         continue;
 
-                    case CaseAttributeType.Person:
+                    case CaseAttributeType.User:
                         if (caseAttributeValue.UserValue == null) continue;
                         // A person shows by nickname. An unknown user or a blank nickname leaves
                         // the attribute out.
@@ -195,7 +195,7 @@ namespace ObreVia.UI.ViewModels
             if (apiClient.IsCurrentUser(this.Owner))
             {
                 this.CanDownload = true;
-                this.CanUploadToFolder = this.Type == DocumentTypeEnum.Folder;
+                this.CanUploadToFolder = this.Type == DocumentTypeEnum.folder;
                 return;
             }
             this.CanDownload = SharedPermissions.Any(_ => DocumentUserRoleService
@@ -205,7 +205,7 @@ namespace ObreVia.UI.ViewModels
 
             // For non-folders CanUploadToFolder is left unchanged. Virtual folders never take
             // uploads from non-owners.
-            if (this.Type == DocumentTypeEnum.Folder)
+            if (this.Type == DocumentTypeEnum.folder)
                 this.CanUploadToFolder = !this.IsVirtual && SharedPermissions.Any(_ => DocumentUserRoleService
                             .GetDocumentUserRole(_.DocumentUserRole)
                             .CanUploadToFolder &&

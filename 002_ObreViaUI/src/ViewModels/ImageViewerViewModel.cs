@@ -41,7 +41,7 @@ public partial class ImageViewerViewModel : ObservableObject
 		// untouched.
 		if (documentViewModel is null ||
 			!documentViewModel.PhysicalDocument.HasValue ||
-			documentViewModel.Type != DocumentTypeEnum.Image)
+			documentViewModel.Type != DocumentTypeEnum.file)
 			return;
 
 		_documentDownload = documentViewModel;
@@ -50,9 +50,9 @@ public partial class ImageViewerViewModel : ObservableObject
 		{
 			IsVisible = true;
 
-			// Compares the document Id against the last physical id, so the spinner and blank
-			// image appear whenever those two values differ.
-			if (documentViewModel.Id != _lastPhysicalId)
+			// The spinner and blank image appear only for another physical document; the same
+			// image shown again keeps its picture, and LoadFromApi skips the reload.
+			if (documentViewModel.PhysicalDocument != _lastPhysicalId)
 			{
 				IsLoading = true;
 				ImgSource = null;

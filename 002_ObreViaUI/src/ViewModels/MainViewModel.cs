@@ -8,7 +8,6 @@ using ObreVia.UI.Helpers;
 using ObreVia.UI.ViewModels.FileTasks;
 using ObreVia.UI.ViewModels.Media;
 using ObreVia.UI.Views;
-using ObreVia.UI.Views.Tasks;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using System;
@@ -414,9 +413,9 @@ namespace ObreVia.UI.ViewModels
                         // of the values, and each match becomes an exact-id filter. For example, a
                         // query "ab" matching two picklist values gives two "equals" filters on
                         // that attribute.
-                        if (f.Attribute.Type == Core.API.Models.Results.CaseAttributeType.ForeignKey
-                            || f.Attribute.Type == Core.API.Models.Results.CaseAttributeType.Picklist
-                            || f.Attribute.Type == Core.API.Models.Results.CaseAttributeType.Combobox
+                        if (f.Attribute.Type == Core.API.Models.Results.CaseAttributeType.Selection
+                            || f.Attribute.Type == Core.API.Models.Results.CaseAttributeType.FileFormat
+                            || f.Attribute.Type == Core.API.Models.Results.CaseAttributeType.AgencyName
                             )
                         {
                             if (f.Attribute.Values != null && f.Attribute.Values.Count > 0)
@@ -1065,7 +1064,7 @@ namespace ObreVia.UI.ViewModels
         {
             // Uploads are refused for any tenant with a required document-level attribute. The
             // check uses SelectedTenant, so callers must make sure it is set.
-            if (SelectedTenant.CaseAttributeModels.Any(d => d.Level == Core.API.Models.Results.CaseAttributeLevel.Document && d.IsRequired))
+            if (SelectedTenant.CaseAttributeModels.Any(d => d.Level == Core.API.Models.Results.CaseAttributeLevel.ContentLevel && d.IsRequired))
             {
                 System.Windows.MessageBox.Show("Uploads aren’t supported in this version when required attributes are present.", "Upload Not Supported",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1085,7 +1084,7 @@ namespace ObreVia.UI.ViewModels
                     Documents.Add(new DocumentViewModel(document)
                     {
                         CanDownload = true,
-                        CanUploadToFolder = document.Type == Core.API.Models.Results.DocumentTypeEnum.File,
+                        CanUploadToFolder = document.Type == Core.API.Models.Results.DocumentTypeEnum.folder,
                     });
                 }
             });

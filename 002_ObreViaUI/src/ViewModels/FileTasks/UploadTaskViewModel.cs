@@ -69,7 +69,7 @@ namespace ObreVia.UI.ViewModels.FileTasks
         {
             // Reports that arrive after the uploader leaves the Running state are dropped, so a
             // finished or cancelled task keeps its last status.
-            if(documentUploader.Status != TaskStatuses.Running)
+            if(documentUploader.Status != TaskStatuses.InProgress)
                 return;
             // Interlocked.Add keeps the total right when several parts report at the same time.
             var processedStr = Interlocked.Add(ref _totalProcessed ,processed).BytesToHumanReadableFileSize();

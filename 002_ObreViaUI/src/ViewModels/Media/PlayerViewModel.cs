@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ObreVia.Core.APIClient;
+using ObreVia.Core.API;
 using ObreVia.UI.Helpers;
 using LibVLCSharp.Shared;
 using Microsoft.WindowsAPICodePack.Dialogs;
