@@ -17,6 +17,7 @@ namespace ObreVia.Core.Tests
     /// </summary>
     public sealed class BackendFixture : IAsyncLifetime
     {
+        private static readonly string tempRoot = Path.Combine(Path.GetTempPath(), $"obrevia-tests-{Environment.ProcessId}");
         private WebApplication? _app;
 
         public Backend Backend { get; private set; } = null!;
@@ -38,6 +39,10 @@ namespace ObreVia.Core.Tests
         public async Task DisposeAsync()
         {
             await _app!.StopAsync();
+            if (Directory.Exists(tempRoot))
+            {
+                Directory.Delete(tempRoot, true);
+            }
         }
 
         /// <summary>Signs Alice in and loads her tenant, as the main window does first.</summary>
@@ -65,7 +70,7 @@ namespace ObreVia.Core.Tests
 
         public static string NewTempFolder()
         {
-            var path = Path.Combine(Path.GetTempPath(), "obrevia-tests", Guid.NewGuid().ToString("N"));
+            var path = Path.Combine(tempRoot, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
         }
