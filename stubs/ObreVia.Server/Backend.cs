@@ -138,7 +138,7 @@ namespace ObreVia.Server
 
         public string IssueToken()
         {
-            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+            var token = NewToken(24);
             _tokens[token] = true;
             return token;
         }
@@ -176,7 +176,7 @@ namespace ObreVia.Server
                 return new LoginOutcome(new { success = false, errors = new[] { "Login verification required" } }, null, null);
             }
 
-            var session = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            var session = NewToken(32);
             _sessions[session] = account.User.Id;
             var body = new
             {
@@ -197,9 +197,14 @@ namespace ObreVia.Server
             return Seed.Tenants.FirstOrDefault(t => t.Id == tenantId && t.Users.Contains(user));
         }
 
-        private IEnumerable<Guid> GroupsOf(Guid user, Guid tenantId)
+        private IEnumerable<SeedGroup> GroupsOf(Guid user, Guid tenantId)
         {
-            return (TenantOf(user, tenantId)?.UserGroups ?? []).Where(g => g.Members.Contains(user)).Select(g => g.Id);
+            return (TenantOf(user, tenantId)?.UserGroups ?? []).Where(g => g.Members.Contains(user));
+        }
+
+        private static string NewToken(int bytes)
+        {
+            return Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes));
         }
 
         public object Tenants(Guid user)
@@ -221,7 +226,7 @@ namespace ObreVia.Server
                         caseViewProfiles = JsonSerializer.Serialize(new { CaseProfilesView = t.CaseViewProfiles }),
                         caseLevelAttributes = t.CaseAttributes.Where(a => a.Level == AttributeLevel.CaseLevel).Select(a => a.Id),
                         contentLevelAttributes = t.CaseAttributes.Where(a => a.Level == AttributeLevel.ContentLevel).Select(a => a.Id),
-                        userGroups = GroupsOf(user, t.Id),
+                        userGroups = GroupsOf(user, t.Id).Select(g => g.Id),
                     };
                 }),
                 userGroups = tenants.SelectMany(t => t.UserGroups.Select(g => new { id = g.Id, tenant = t.Id, name = g.Name })),
@@ -255,8 +260,7 @@ namespace ObreVia.Server
 
         public object MyUserGroups(Guid user, Guid tenantId)
         {
-            var groups = (TenantOf(user, tenantId)?.UserGroups ?? []).Where(g => g.Members.Contains(user));
-            return new { userGroups = groups.Select(g => new { id = g.Id, tenant = tenantId, name = g.Name }) };
+            return new { userGroups = GroupsOf(user, tenantId).Select(g => new { id = g.Id, tenant = tenantId, name = g.Name }) };
         }
 
         public object UserSettings(Guid user)
@@ -272,7 +276,7 @@ namespace ObreVia.Server
         /// </summary>
         public bool CanSee(Guid user, Document? document)
         {
-            var groups = document == null ? [] : GroupsOf(user, document.Tenant).ToList();
+            var groups = document == null ? [] : GroupsOf(user, document.Tenant).Select(g => g.Id).ToList();
             for (var current = document; current != null; current = current.Parent is Guid parent ? Documents.GetValueOrDefault(parent) : null)
             {
                 if (current.Owner == user || current.SharedPermissions.Any(sp => groups.Contains(sp.UserGroup)
@@ -424,7 +428,7 @@ namespace ObreVia.Server
             {
                 return null;
             }
-            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
+            var token = NewToken(24);
             _mediaTokens[token] = documentId;
             return token;
         }
