@@ -276,11 +276,20 @@ namespace ObreVia.Server
         /// </summary>
         public bool CanSee(Guid user, Document? document)
         {
+            return Holds(user, document, r => r.CanView);
+        }
+
+        /// <summary>
+        /// Whether the user owns the document or a folder above it, or one of the user's groups
+        /// holds a role there that grants the right.
+        /// </summary>
+        private bool Holds(Guid user, Document? document, Func<SeedRole, bool> right)
+        {
             var groups = document == null ? [] : GroupsOf(user, document.Tenant).Select(g => g.Id).ToList();
             for (var current = document; current != null; current = current.Parent is Guid parent ? Documents.GetValueOrDefault(parent) : null)
             {
                 if (current.Owner == user || current.SharedPermissions.Any(sp => groups.Contains(sp.UserGroup)
-                        && Seed.Roles.Any(r => r.Id == sp.DocumentUserRole && r.CanView)))
+                        && Seed.Roles.Any(r => r.Id == sp.DocumentUserRole && right(r))))
                 {
                     return true;
                 }
@@ -367,7 +376,7 @@ namespace ObreVia.Server
         public Document? Create(Guid user, DocumentUploadRequest request)
         {
             var parent = request.Folder?.Id;
-            if (TenantOf(user, request.Tenant) == null || (parent != null && !CanSee(user, Documents.GetValueOrDefault(parent.Value)))
+            if (TenantOf(user, request.Tenant) == null || (parent != null && !Holds(user, Documents.GetValueOrDefault(parent.Value), r => r.CanUploadToFolder))
                 || (request.PhysicalDocument is Guid physical && !PhysicalDocuments.ContainsKey(physical)))
             {
                 return null;

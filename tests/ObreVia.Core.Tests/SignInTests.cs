@@ -41,6 +41,10 @@ namespace ObreVia.Core.Tests
             Assert.False(first.Success);
             Assert.True(first.TFARequired);
 
+            var wrongCode = await client.LoginAsync(bob.Login, bob.Password, "000000");
+            Assert.False(wrongCode.Success);
+            Assert.True(wrongCode.TFARequired);
+
             var code = new Totp(Base32Encoding.ToBytes(bob.TwoFactorSecret)).ComputeTotp();
             var second = await client.LoginAsync(bob.Login, bob.Password, code);
             Assert.True(second.Success);

@@ -9,6 +9,7 @@ namespace ObreVia.Core.Tests
     {
         private const string CaseFolder = "Case 2026-001";
         private const string ViewOnlyFolder = "Case 2026-002";
+        private const int FileChunkSize = 10485760;
         private readonly BackendFixture _fixture;
 
         public TransferTests(BackendFixture fixture)
@@ -95,26 +96,41 @@ namespace ObreVia.Core.Tests
             var big = await BackendFixture.ChildAsync(client, caseFolder, "scan-archive.bin");
             var original = _fixture.SeedContent("scan-archive.bin");
             var target = BackendFixture.NewTempFolder();
-            // Past the first 10 MiB file chunk, so the download starts again inside the second.
+            // Past the first 10 MiB file chunk, so the download starts again inside the second. The
+            // zeroed prefix differs from the original, so only an appending download keeps it.
             var partial = Path.Combine(target, $"{big.PhysicalDocument}.df_unconfirmed");
-            File.WriteAllBytes(partial, original[..(10485760 + 4096)]);
+            var onDisk = original[..(FileChunkSize + 4096)];
+            Array.Clear(onDisk, 0, 4096);
+            File.WriteAllBytes(partial, onDisk);
 
             var result = await new DocumentDownloader(client, big, CancellationToken.None).DownloadAsync(target);
             Assert.Equal(TaskStatuses.Complete, result.Status);
-            Assert.Equal(original, File.ReadAllBytes(Path.Combine(target, big.Name)));
+            var finished = File.ReadAllBytes(Path.Combine(target, big.Name));
+            Assert.Equal(new byte[4096], finished[..4096]);
+            Assert.Equal(original[4096..], finished[4096..]);
         }
 
         [Fact]
-        public async Task DecryptedStreamReadsTheImage()
+        public async Task DecryptedStreamSeeksAndReadsAcrossChunks()
         {
             var (client, tenant) = await _fixture.SignInAsync();
             var caseFolder = await BackendFixture.TopLevelAsync(client, tenant, CaseFolder);
-            var image = await BackendFixture.ChildAsync(client, caseFolder, "photo.png");
+            var big = await BackendFixture.ChildAsync(client, caseFolder, "scan-archive.bin");
+            var original = _fixture.SeedContent("scan-archive.bin");
 
-            using var stream = new DecryptedDocumentStream(image, client);
+            using var stream = new DecryptedDocumentStream(big, client);
+            // BitmapDecoder decodes in place only a stream that says it can seek.
+            Assert.True(stream.CanSeek);
+            Assert.Equal(original.Length, stream.Length);
+            stream.Seek(FileChunkSize - 5, SeekOrigin.Begin);
+            var acrossBoundary = new byte[10];
+            stream.ReadExactly(acrossBoundary);
+            Assert.Equal(original[(FileChunkSize - 5)..(FileChunkSize + 5)], acrossBoundary);
+
+            stream.Position = 0;
             using var copy = new MemoryStream();
             stream.CopyTo(copy);
-            Assert.Equal(_fixture.SeedContent("photo.png"), copy.ToArray());
+            Assert.Equal(original, copy.ToArray());
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace ObreVia.Core.API
 {
@@ -18,7 +19,8 @@ namespace ObreVia.Core.API
 
         public static HttpContent ToJsonHttpContent<T>(this T value)
         {
-            var content = new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8);
+            // Enums go out by name: the models' System.Text.Json converters mean nothing to Newtonsoft.
+            var content = new StringContent(JsonConvert.SerializeObject(value, new StringEnumConverter()), Encoding.UTF8);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             return content;
         }

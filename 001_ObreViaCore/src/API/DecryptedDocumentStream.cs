@@ -14,8 +14,7 @@ namespace ObreVia.Core.API
         private readonly ApiClient _apiClient;
         private AbstractChunkDecryptor? _worker;
         private byte[] _chunk = Array.Empty<byte>();
-        private int _chunkOffset;
-        private int _nextChunk;
+        private int _chunkNumber = -1;
         private long _position;
 
         public DecryptedDocumentStream(IDocumentDownload document, ApiClient apiClient)
@@ -25,14 +24,16 @@ namespace ObreVia.Core.API
         }
 
         public override bool CanRead => true;
-        public override bool CanSeek => false;
+        // Seekable, because WPF's BitmapDecoder copies a stream that can't seek in the background
+        // and reports back through a dispatcher that a worker thread never runs.
+        public override bool CanSeek => true;
         public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
+        public override long Length => _document.Size ?? 0;
 
         public override long Position
         {
             get => _position;
-            set => throw new NotSupportedException();
+            set => Seek(value, SeekOrigin.Begin);
         }
 
         public override int Read(byte[] buffer, int offset, int count)
@@ -45,39 +46,55 @@ namespace ObreVia.Core.API
             if (buffer.Length == 0)
                 return 0;
 
-            while (_chunkOffset == _chunk.Length)
+            var worker = GetWorker();
+            var fileChunkSize = worker.PhysicalDocument.fileChunkSize;
+            var chunkNumber = (int)(_position / fileChunkSize);
+            if (chunkNumber >= worker.PhysicalDocument.count)
+                return 0;
+
+            // A chunk is fetched and decrypted only when the position has left the one held.
+            if (chunkNumber != _chunkNumber)
             {
-                if (!LoadNextChunk())
-                    return 0;
+                _chunk = worker.GetChunkDecryptedData(chunkNumber).GetAwaiter().GetResult();
+                // Frees the prefetched encrypted bytes of the chunk just decrypted.
+                worker.ChunkComplete(chunkNumber);
+                _chunkNumber = chunkNumber;
             }
 
-            var count = Math.Min(buffer.Length, _chunk.Length - _chunkOffset);
-            _chunk.AsSpan(_chunkOffset, count).CopyTo(buffer);
-            _chunkOffset += count;
+            var chunkOffset = (int)(_position % fileChunkSize);
+            var count = Math.Min(buffer.Length, _chunk.Length - chunkOffset);
+            if (count <= 0)
+                return 0;
+
+            _chunk.AsSpan(chunkOffset, count).CopyTo(buffer);
             _position += count;
             return count;
         }
 
-        private bool LoadNextChunk()
+        private AbstractChunkDecryptor GetWorker()
         {
-            // The worker is made on the first read, so building the stream costs no request.
-            _worker ??= _apiClient.GetDocumentDownloadWorkerAsync(_document, CancellationToken.None).GetAwaiter().GetResult();
-            if (_nextChunk >= _worker.PhysicalDocument.count)
-                return false;
-
-            _chunk = _worker.GetChunkDecryptedData(_nextChunk).GetAwaiter().GetResult();
-            // Frees the prefetched encrypted bytes of the chunk just decrypted.
-            _worker.ChunkComplete(_nextChunk);
-            _nextChunk++;
-            _chunkOffset = 0;
-            return true;
+            // The worker is made on first use, so building the stream costs no request.
+            return _worker ??= _apiClient.GetDocumentDownloadWorkerAsync(_document, CancellationToken.None).GetAwaiter().GetResult();
         }
 
         public override void Flush()
         {
         }
 
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        /// <summary>
+        /// Only moves the position: the next read loads the chunk it falls in, unless that chunk
+        /// is the one already held.
+        /// </summary>
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            _position = origin switch
+            {
+                SeekOrigin.Current => _position + offset,
+                SeekOrigin.End => Length + offset,
+                _ => offset,
+            };
+            return _position;
+        }
 
         public override void SetLength(long value) => throw new NotSupportedException();
 
