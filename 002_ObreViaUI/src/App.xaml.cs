@@ -42,6 +42,9 @@ namespace ObreVia.UI
             {
                 // Another instance is already running
                 MessageBox.Show("ObreVia is already running.", "Application Already Running", MessageBoxButton.OK, MessageBoxImage.Information);
+                // This copy does not own the mutex, so OnExit must not release it.
+                _mutex.Dispose();
+                _mutex = null;
                 Current.Shutdown();
                 return;
             }
@@ -106,8 +109,8 @@ namespace ObreVia.UI
 
         protected override void OnExit(ExitEventArgs e)
         {
-            // Only reached by the first instance; a second copy never called base startup but
-            // still owns no mutex, and this relies on the null check and on OnExit running on the
+            // A second copy has already disposed its mutex and set it to null, so only the first
+            // instance, which owns it, releases it here; this relies on OnExit running on the
             // thread that created the mutex.
             _mutex?.ReleaseMutex();
             _mutex?.Dispose();
@@ -120,8 +123,9 @@ namespace ObreVia.UI
                 return;
 
             // A TaskbarIcon kept only as a resource is never shown by being in the visual tree,
-            // so it is created here by hand.
-            _trayIcon.ForceCreate();
+            // so it is created here by hand, without Efficiency Mode, which would otherwise slow
+            // the whole program once its windows open.
+            _trayIcon.ForceCreate(false);
         }
 
         private void OnLoginRequired()

@@ -97,7 +97,8 @@ namespace ObreVia.UI.ViewModels
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     WorkerResult = result;
-                    ShowOk = result.Success;
+                    // A task with issues stays in the panel, so its details can still be opened.
+                    ShowOk = result.Success && !result.AnyInfo;
                     ShowAdditionalInfoButton = !result.Success || result.AnyInfo;
                     Complete = true;
                 });

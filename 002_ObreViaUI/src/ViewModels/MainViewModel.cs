@@ -27,6 +27,8 @@ namespace ObreVia.UI.ViewModels
         private const int PageSize = 50;
         private int _currentPage;
         private bool _isLastPage;
+        // Whether page 0 came from the search endpoint, so each next page comes from the same one.
+        private bool _isSearchPaging;
         private System.Windows.Forms.FolderBrowserDialog _folderBrowserDialog;
         private CommonOpenFileDialog _openFilesDilog;
         private CommonOpenFileDialog _openFoldersDilog;
@@ -613,7 +615,7 @@ namespace ObreVia.UI.ViewModels
                 return;
             }
 
-            await LoadFolderPageAsync(CurrentFolder, reset: false, _mainWindowTokenSource.Token, isSearchCall: false);
+            await LoadFolderPageAsync(CurrentFolder, reset: false, _mainWindowTokenSource.Token, isSearchCall: _isSearchPaging);
         }
         private async Task LoadFolderPageAsync(DocumentViewModel folder, bool reset, CancellationToken cancellation, bool isSearchCall = false)
         {
@@ -663,6 +665,7 @@ namespace ObreVia.UI.ViewModels
                 }
                 _currentPage = 0;
                 _isLastPage = false;
+                _isSearchPaging = isSearchCall;
                 _searchDocumentsRequest.Skip = 0;
                 _searchDocumentsRequest.Top = PageSize;
 

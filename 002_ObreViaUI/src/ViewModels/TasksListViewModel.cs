@@ -120,8 +120,8 @@ public partial class TasksListViewModel : ObservableObject
 		{
 			if (task.ShowOk)
 			{
-				// Only successful tasks leave the list; failed ones stay visible until cleared,
-				// but their slot is still freed.
+				// Only tasks with no errors and no info leave the list; the others stay visible
+				// until cleared, but their slot is still freed.
 				task.PropertyChanged -= OnTaskPropertyChanged;
 				FileTasks.Remove(task);
 			}
