@@ -99,7 +99,7 @@ namespace ObreVia.UI.ViewModels
                     WorkerResult = result;
                     // A task with issues stays in the panel, so its details can still be opened.
                     ShowOk = result.Success && !result.AnyInfo;
-                    ShowAdditionalInfoButton = !result.Success || result.AnyInfo;
+                    ShowAdditionalInfoButton = !ShowOk;
                     Complete = true;
                 });
             });
