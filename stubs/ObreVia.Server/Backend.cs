@@ -181,7 +181,8 @@ namespace ObreVia.Server
             var body = new
             {
                 success = true,
-                errors = Array.Empty<string>(),
+                // A successful answer carries no errors list.
+                errors = (string[]?)null,
                 metadata = account.Metadata,
                 payload = new
                 {

@@ -34,7 +34,9 @@ namespace ObreVia.Core.Tests
             var (client, tenant) = await _fixture.SignInAsync();
             var source = Path.Combine(BackendFixture.NewTempFolder(), "Upload " + Guid.NewGuid().ToString("N")[..8]);
             Directory.CreateDirectory(Path.Combine(source, "sub"));
-            var big = new byte[10 * 1024 * 1024 + 70000];
+            // One byte past two file chunks, where a chunk count worked out in float precision
+            // came out one short.
+            var big = new byte[2 * FileChunkSize + 1];
             Random.Shared.NextBytes(big);
             File.WriteAllBytes(Path.Combine(source, "big.bin"), big);
             File.WriteAllText(Path.Combine(source, "sub", "note.txt"), "uploaded note");
@@ -48,6 +50,11 @@ namespace ObreVia.Core.Tests
             var back = await new DocumentDownloader(client, remote, CancellationToken.None).DownloadAsync(target);
             Assert.Equal(TaskStatuses.Complete, back.Status);
             AssertSameTree(source, Path.Combine(target, remote.Name));
+            // The image viewer's stream reads by chunk number, so the last byte must stand in its
+            // own chunk.
+            using var stream = new DecryptedDocumentStream(await BackendFixture.ChildAsync(client, remote, "big.bin"), client);
+            stream.Seek(-1, SeekOrigin.End);
+            Assert.Equal(big[^1], stream.ReadByte());
 
             var documents = _fixture.Backend.Documents.Count;
             var again = await new DocumentUploader(tenant, client, CancellationToken.None).UploadToFolder(caseFolder, source);
@@ -93,6 +100,20 @@ namespace ObreVia.Core.Tests
         {
             var (client, tenant) = await _fixture.SignInAsync();
             var caseFolder = await BackendFixture.TopLevelAsync(client, tenant, CaseFolder);
+            // A temp file holding every chunk of a file of whole chunks, as when a run stopped
+            // before the move, is moved into place. This comes first, while no resume below has
+            // filled the cache that the resume warm-up goes through.
+            var whole = new byte[FileChunkSize];
+            Random.Shared.NextBytes(whole);
+            var source = Path.Combine(BackendFixture.NewTempFolder(), $"whole-{Guid.NewGuid():N}.bin");
+            File.WriteAllBytes(source, whole);
+            Assert.Equal(TaskStatuses.Complete, (await new DocumentUploader(tenant, client, CancellationToken.None).UploadToFolder(caseFolder, source)).Status);
+            var uploaded = await BackendFixture.ChildAsync(client, caseFolder, Path.GetFileName(source));
+            var wholeTarget = BackendFixture.NewTempFolder();
+            File.WriteAllBytes(Path.Combine(wholeTarget, $"{uploaded.PhysicalDocument}.df_unconfirmed"), whole);
+            Assert.Equal(TaskStatuses.Complete, (await new DocumentDownloader(client, uploaded, CancellationToken.None).DownloadAsync(wholeTarget)).Status);
+            Assert.Equal(whole, File.ReadAllBytes(Path.Combine(wholeTarget, uploaded.Name)));
+
             var big = await BackendFixture.ChildAsync(client, caseFolder, "scan-archive.bin");
             var original = _fixture.SeedContent("scan-archive.bin");
             var target = BackendFixture.NewTempFolder();
@@ -108,6 +129,13 @@ namespace ObreVia.Core.Tests
             var finished = File.ReadAllBytes(Path.Combine(target, big.Name));
             Assert.Equal(new byte[4096], finished[..4096]);
             Assert.Equal(original[4096..], finished[4096..]);
+
+            // Content that comes out another size than recorded fails and leaves no temp file,
+            // whose bytes a later run would take as finished chunks.
+            big.Size += 1;
+            var misSizedTarget = BackendFixture.NewTempFolder();
+            Assert.Equal(TaskStatuses.Fail, (await new DocumentDownloader(client, big, CancellationToken.None).DownloadAsync(misSizedTarget)).Status);
+            Assert.Empty(Directory.GetFiles(misSizedTarget));
         }
 
         [Fact]

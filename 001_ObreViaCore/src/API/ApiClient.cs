@@ -229,10 +229,8 @@ namespace ObreVia.Core.API
                         return new LoginResult();
                     }
 
-                    // errors is dereferenced here without a null check. The inner catch-all below
-                    // swallows any exception thrown here, which leaves result unchanged and still
-                    // goes on to the cookie copy.
-                    result.ErrorMessage = resultModel.errors.FirstOrDefault();
+                    // A successful answer may carry no errors list at all.
+                    result.ErrorMessage = resultModel.errors?.FirstOrDefault();
                     if (!resultModel.success)
                     {
                         // A sign-in that needs a second factor is reported through TFARequired
@@ -803,7 +801,7 @@ namespace ObreVia.Core.API
 
                 // For example, a 25 MiB file gives 3 chunks: 10, 10 and 5 MiB. fileOffset is not
                 // used in the chunk arithmetic.
-                var chunksCount = (int)Math.Ceiling((float)fileSize / (float)fileChunk);
+                var chunksCount = (int)Math.Ceiling((double)fileSize / fileChunk);
 
                 using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 var ct = linkedCts.Token;
@@ -824,7 +822,7 @@ namespace ObreVia.Core.API
                             var dataOffset = (long)chunkIndex * fileChunk;
                             // Only the last chunk is shorter. Its length is what remains after the
                             // full 10 MiB chunks.
-                            var dataLength = chunkIndex < chunksCount - 1 ? fileChunk : (int)(fileSize - (chunksCount - 1) * fileChunk);
+                            var dataLength = chunkIndex < chunksCount - 1 ? fileChunk : (int)(fileSize - (chunksCount - 1) * (long)fileChunk);
                             var dataContent = new byte[dataLength];
                             try
                             {
@@ -879,9 +877,11 @@ namespace ObreVia.Core.API
                                 semaphore.Release();
                             }
                         }).ToArray();
-                        // If cancellation happens, WaitAsync throws here, the outer catch logs it,
-                        // and the method returns false.
-                        await Task.WhenAll(tasks).WaitAsync(linkedCts.Token).ConfigureAwait(false);
+                        // Waits for every chunk task, so none still uses the file, the semaphore
+                        // or the token source when they are disposed. Tasks cancelled at the
+                        // semaphore make this throw, the outer catch logs it, and the method
+                        // returns false.
+                        await Task.WhenAll(tasks).ConfigureAwait(false);
 
                         if (linkedCts.IsCancellationRequested)
                             return false;

@@ -82,6 +82,12 @@ public class DocumentDownloader
         try
         {
             string fullFilePath = System.IO.Path.Combine(targetFolder, _document.Name);
+            if (!IsInside(targetFolder, fullFilePath))
+            {
+                _downloadedResult.Errors.Add(fullFilePath);
+                _downloadedResult.Status = Status = TaskStatuses.Fail;
+                return _downloadedResult;
+            }
 
             ChangeStatusReport?.Invoke(TaskStatuses.Pending);
 
@@ -245,6 +251,11 @@ public class DocumentDownloader
                 cancellationToken.ThrowIfCancellationRequested();
 
                 string newFullPath = System.IO.Path.Combine(downloadTaskDescription.FullPath, remoteFileOrFolder.Name);
+                if (!IsInside(downloadTaskDescription.FullPath, newFullPath))
+                {
+                    _downloadedResult.Errors.Add(newFullPath);
+                    continue;
+                }
 
                 if (remoteFileOrFolder.Type == DocumentTypeEnum.folder)
                 {
@@ -288,6 +299,18 @@ public class DocumentDownloader
                 CalculatingComplete();
             }
         }
+    }
+
+    /// <summary>
+    /// Remote names come from the server: a rooted name or ".." segments would put an entry
+    /// outside the local folder, so such an entry is refused.
+    /// </summary>
+    private static bool IsInside(string folder, string path)
+    {
+        var root = Path.GetFullPath(folder);
+        // A drive or file system root already ends in a separator.
+        root = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        return Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
     }
 
     private void CalculatingComplete()

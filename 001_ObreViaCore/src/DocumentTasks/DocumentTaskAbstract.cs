@@ -6,12 +6,14 @@ public abstract class DocumentTaskAbstract<T> : IDocumentTask where T : class
 {
     protected CancellationToken cancellationToken;
     private CancellationTokenSource privateTokenSource;
+    private CancellationTokenSource linkedTokenSource;
 
     public DocumentTaskAbstract(T taskObject, CancellationToken cancellationToken)
     {
         this.TaskObject = taskObject;
         this.privateTokenSource = new CancellationTokenSource();
-        this.cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(privateTokenSource.Token, cancellationToken).Token;
+        this.linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(privateTokenSource.Token, cancellationToken);
+        this.cancellationToken = linkedTokenSource.Token;
         CompletitionWaitHandler = new ManualResetEventSlim(false);
     }
 
@@ -31,6 +33,8 @@ public abstract class DocumentTaskAbstract<T> : IDocumentTask where T : class
         {
             CompletitionWaitHandler.Set();
             TaskCompleteAction?.Invoke(this.Success);
+            // Unregisters from the caller's long-lived token once the task has run.
+            linkedTokenSource.Dispose();
 
             try
             {

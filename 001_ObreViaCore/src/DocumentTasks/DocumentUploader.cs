@@ -183,11 +183,17 @@ public class DocumentUploader
             if (!uploadTaskDescription.ParentHasBeenJustCreated)
             {
                 itemsInFolder = await GetFolderContent(uploadTaskDescription.ParentFolder.Id);
-                DocumentDownload? searchedFile = itemsInFolder.FirstOrDefault(
-                    a =>
-                        (a.Type == DocumentTypeEnum.file) &&
-                        a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
-                );
+                DocumentDownload? searchedFile;
+                // The listing is cached and shared by the workers of this task, which add to it,
+                // so each read and add holds its lock.
+                lock (itemsInFolder)
+                {
+                    searchedFile = itemsInFolder.FirstOrDefault(
+                        a =>
+                            (a.Type == DocumentTypeEnum.file) &&
+                            a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)
+                    );
+                }
 
                 if (searchedFile != null)
                 {
@@ -209,7 +215,10 @@ public class DocumentUploader
 
             if (uploadTaskDescription.Result != null)
             {
-                itemsInFolder.Add(uploadTaskDescription.Result);
+                lock (itemsInFolder)
+                {
+                    itemsInFolder.Add(uploadTaskDescription.Result);
+                }
                 DocumentUploadedCallBack?.Invoke(uploadTaskDescription.ParentFolder, uploadTaskDescription.Result);
             }
 
@@ -268,9 +277,12 @@ public class DocumentUploader
                 // Getting info about remote content
                 remoteFilesAndFolders = await GetFolderContent(uploadTaskDescription.ParentFolder.Id);
  
-                currentFolder = remoteFilesAndFolders.FirstOrDefault(
-                    (a) => a.Type == DocumentTypeEnum.folder &&
-                           a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                lock (remoteFilesAndFolders)
+                {
+                    currentFolder = remoteFilesAndFolders.FirstOrDefault(
+                        (a) => a.Type == DocumentTypeEnum.folder &&
+                               a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                }
             }
 
             // create a folder
@@ -293,7 +305,10 @@ public class DocumentUploader
                     throw new Exception("Upload failed");
                 }
 
-                remoteFilesAndFolders.Add(uploadTaskDescription.Result);
+                lock (remoteFilesAndFolders)
+                {
+                    remoteFilesAndFolders.Add(uploadTaskDescription.Result);
+                }
                 DocumentUploadedCallBack?.Invoke(uploadTaskDescription.ParentFolder, uploadTaskDescription.Result);
 
                 currentFolder = uploadTaskDescription.Result;

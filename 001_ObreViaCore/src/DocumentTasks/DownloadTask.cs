@@ -59,8 +59,10 @@ namespace ObreVia.Core.DocumentTasks
                 // Resume point: a 2500-byte temp file with 1000-byte chunks restarts at chunk 2
                 // and skips its first 500 bytes, since chunks 0 and 1 are already on disk.
                 startFromChunk = (int)(offset / _downloadDocumentWorker.PhysicalDocument.fileChunkSize);
-                // Warms the cache for the resume chunk before the loop fetches it again.
-                await MemoryCacheService.GetCacheAsync(async () => await _downloadDocumentWorker.GetChunkDecryptedData(startFromChunk).ConfigureAwait(false), $"{_downloadDocumentWorker.PhysicalDocument}_{startFromChunk}", 3, false).ConfigureAwait(false);
+                // Warms the cache for the resume chunk before the loop fetches it again. A temp file
+                // that already holds every chunk has no resume chunk.
+                if (startFromChunk < _downloadDocumentWorker.PhysicalDocument.count)
+                    await MemoryCacheService.GetCacheAsync(async () => await _downloadDocumentWorker.GetChunkDecryptedData(startFromChunk).ConfigureAwait(false), $"{_downloadDocumentWorker.PhysicalDocument}_{startFromChunk}", 3, false).ConfigureAwait(false);
                 chunkOffset = (int)(offset % _downloadDocumentWorker.PhysicalDocument.fileChunkSize);
             }
 
@@ -90,9 +92,13 @@ namespace ObreVia.Core.DocumentTasks
             {
                 FileInfo info = new FileInfo(tempFile);
                 var size = info.Length;
-                // A size mismatch throws and leaves the temp file on disk for Finally to judge, so
-                // a later run can resume it.
-                if (size != fileInfo.Size.Value) throw new IOException($"Downloaded {size} bytes, expected {fileInfo.Size.Value} for '{fileInfo.Name}'");
+                // A size mismatch throws and deletes the temp file: a later run would take its
+                // bytes as finished chunks and fail the same check again.
+                if (size != fileInfo.Size.Value)
+                {
+                    File.Delete(tempFile);
+                    throw new IOException($"Downloaded {size} bytes, expected {fileInfo.Size.Value} for '{fileInfo.Name}'");
+                }
             }
 
             FileInfo fi = new FileInfo(tempFile);

@@ -42,7 +42,6 @@ public class CaseAttributeValue
     /// <summary>
     /// User value
     /// </summary>
-    [MaxLength(2000)]
     public Guid? UserValue { get; set; }
 
     /// <summary>
