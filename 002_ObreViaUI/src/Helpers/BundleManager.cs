@@ -61,13 +61,15 @@ namespace ObreVia.UI.Helpers
             string appRoot = Path.Combine(baseDir, appName);
 
             // When the expected app folder is missing, the folder holding the running version is
-            // used as the root instead.
+            // used as the root instead, but only inside the extraction folder: outside it, as in a
+            // plain install folder, that parent holds other programs and data.
             if (!Directory.Exists(appRoot))
             {
                 // Fallback: use the parent of the current base directory
                 DirectoryInfo parent = new DirectoryInfo(AppContext.BaseDirectory);
                 string? tempDir = parent.Parent?.FullName;
-                if (!string.IsNullOrEmpty(tempDir) && Directory.Exists(tempDir))
+                if (!string.IsNullOrEmpty(tempDir) && Directory.Exists(tempDir)
+                    && Normalize(tempDir).StartsWith(Normalize(baseDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     appRoot = tempDir;
                 }

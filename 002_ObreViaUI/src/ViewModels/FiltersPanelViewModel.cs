@@ -127,6 +127,8 @@ public partial class FiltersPanelViewModel : ObservableObject, INotifyPropertyCh
             }
 
             Filters.Clear();
+            // The old filters' values go with them, and new filters start empty.
+            OnPropertyChanged(nameof(HasActiveAdvancedFilters));
             CaseProfileViews.Clear();
             _selectedProfile = null;
             // Clearing the text also schedules a debounced search with null.

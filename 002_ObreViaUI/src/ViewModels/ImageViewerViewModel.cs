@@ -60,7 +60,10 @@ public partial class ImageViewerViewModel : ObservableObject
 		});
 
 		// Links the command token with the app-wide token, so closing the viewer or shutting down
-		// the app both cancel the load.
+		// the app both cancel the load. A load still running for an earlier image is cancelled, so
+		// it can't overwrite this one, and its source is disposed.
+		_cancellationTokenSource?.Cancel();
+		_cancellationTokenSource?.Dispose();
 		_cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellation, App.appCancellationTokenSource.Token);
 
 		_ = Task.Run(async () => await LoadFromApi(documentViewModel, _cancellationTokenSource.Token));
@@ -69,8 +72,8 @@ public partial class ImageViewerViewModel : ObservableObject
 	}
 
 	/// <summary>
-	/// Errors and cancellation are swallowed; the finally block always clears the loading flag and
-	/// raises ImageChanged.
+	/// Cancellation is swallowed and errors are shown; the finally block always clears the loading
+	/// flag and raises ImageChanged.
 	/// </summary>
 	private async Task LoadFromApi(IDocumentDownload documentDownload, CancellationToken cancellationToken)
 	{
@@ -89,7 +92,14 @@ public partial class ImageViewerViewModel : ObservableObject
 			var imageSource = documentDownload.Name.EndsWith("svg", StringComparison.OrdinalIgnoreCase)
 				? LoadSvgAsDrawingImage(contentStream) : LoadAsBitmap(contentStream);
 
-			Dispatcher.CurrentDispatcher.Invoke(() => this.ImgSource = imageSource);
+			// This runs on a pool thread, so the image is published through the UI dispatcher. The
+			// token is checked there, where a newer image or Close cancels it, so a cancelled load
+			// never shows its image.
+			Application.Current.Dispatcher.Invoke(() =>
+			{
+				cancellationToken.ThrowIfCancellationRequested();
+				this.ImgSource = imageSource;
+			});
 
 
 			// Set only after the image is published, so a failed load never marks the id as
@@ -98,11 +108,16 @@ public partial class ImageViewerViewModel : ObservableObject
 
 			await Task.CompletedTask;
 		}
-		catch (TaskCanceledException) { }
-		catch (Exception) { }
+		catch (OperationCanceledException) { }
+		catch (Exception x)
+		{
+			// A load that Close or a newer image cancelled ends quietly.
+			if (!cancellationToken.IsCancellationRequested)
+				Application.Current.Dispatcher.Invoke(() => System.Windows.MessageBox.Show($"The image could not be shown: {x.Message}"));
+		}
 		finally
 		{
-			Dispatcher.CurrentDispatcher.Invoke(() =>
+			Application.Current.Dispatcher.Invoke(() =>
 			{
 				IsLoading = false;
 				ImageChanged?.Invoke();

@@ -316,7 +316,9 @@ namespace ObreVia.UI.ViewModels
                     if (userSettings?.FESettings?.caseTenantId != null)
                     {
                         SelectedTenant = Tenants.FirstOrDefault(d => d.Id == userSettings.FESettings.caseTenantId);
-                       
+                        // With no match no search runs to clear IsLoading, so it is cleared here.
+                        if (SelectedTenant == null)
+                            IsLoading = false;
                     }
                     else if (Tenants.Count > 0)
                     {
@@ -701,8 +703,11 @@ namespace ObreVia.UI.ViewModels
 
             try
             {
-                var requestToken = CancellationTokenSource
-                    .CreateLinkedTokenSource(_mainWindowTokenSource.Token, cancellation,_currentTenantTokenSource.Token).Token;
+                // Disposed when the page is done, so it no longer stays registered on the
+                // long-lived window and tenant tokens.
+                using var requestSource = CancellationTokenSource
+                    .CreateLinkedTokenSource(_mainWindowTokenSource.Token, cancellation,_currentTenantTokenSource.Token);
+                var requestToken = requestSource.Token;
 
                 // 3) Fetch one page of documents off the UI thread
                 List<DocumentViewModel> searchResult;

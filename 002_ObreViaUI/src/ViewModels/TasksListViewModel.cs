@@ -154,9 +154,10 @@ public partial class TasksListViewModel : ObservableObject
 				await Task.Delay(300);
 
 				// Oculta o painel no final da animação
+				// A panel opened again during the wait stays shown.
 				((DispatcherObject)Application.Current).Dispatcher.Invoke(() =>
 				{
-					IsPanelPhysicallyVisible = false;
+					IsPanelPhysicallyVisible = IsPanelVisible;
 				});
 			});
 		}

@@ -18,8 +18,8 @@ namespace ObreVia.UI.Views
         public MainWindow(MainViewModel? viewModel)
         {
             InitializeComponent();
-            // The view model may be null; the property-changed hook below is skipped then, but
-            // column visibility still reads it on load.
+            // The view model may be null; the property-changed hook below is skipped then, and
+            // the columns keep their XAML visibility.
             DataContext = _viewModel = viewModel;
 
             Loaded += (_, _) =>
@@ -152,7 +152,9 @@ namespace ObreVia.UI.Views
 
         private void UpdateColumnVisibility()
         {
-            // Runs before the dispatcher call, so a null view model fails here.
+            if (_viewModel == null)
+                return;
+
             bool showFileColumns = _viewModel.ShowNavigation || _viewModel.AnyContentLevelFilter;
             Application.Current.Dispatcher.Invoke(() =>
             {

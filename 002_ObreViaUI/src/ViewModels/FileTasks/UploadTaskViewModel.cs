@@ -74,9 +74,9 @@ namespace ObreVia.UI.ViewModels.FileTasks
             // Interlocked.Add keeps the total right when several parts report at the same time.
             var processedStr = Interlocked.Add(ref _totalProcessed ,processed).BytesToHumanReadableFileSize();
             var total = _totalBytes.BytesToHumanReadableFileSize();
-            // When the total is zero, the division gives NaN or infinity and the uint cast has no
-            // defined meaning. 512 of 1024 bytes gives 50.
-            var percent = (uint)(((double)_totalProcessed / _totalBytes) * 100);
+            // 512 of 1024 bytes gives 50. An empty file or folder has nothing left to send, so a
+            // zero total counts as 100 rather than dividing by zero.
+            var percent = _totalBytes == 0 ? 100u : (uint)(((double)_totalProcessed / _totalBytes) * 100);
                 SetStatus($"({processedStr}/{total}) {percent}%", false);
 
             // PercentComplete is set on the UI thread because the reports can come from worker

@@ -69,8 +69,9 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
         };
         _mp.LengthChanged  += (s, e) =>
         {
-            // Integer division drops the fraction, so a length of 90500 ms gives 90 seconds.
-            DurationSec =  _mp.Length/ 1000;
+            // The fraction is kept, so a length of 90500 ms gives 90.5 seconds and the position
+            // never passes the slider's maximum near the end.
+            DurationSec =  _mp.Length/ 1000d;
             RefreshUi();
         };
         // Clears the ended flag once playback really restarts, including after a reload.
@@ -85,6 +86,13 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
     private void RefreshUi()
     {
         if (_mp is null) return;
+        // Player events come on the player's own thread: the readout is updated on the UI thread
+        // instead, without making the player thread wait for it.
+        if (!Application.Current.Dispatcher.CheckAccess())
+        {
+            Application.Current.Dispatcher.InvokeAsync(RefreshUi);
+            return;
+        }
 
         IsPlaying  = _mp.IsPlaying;
         IsSeekable = _mp.IsSeekable;
@@ -125,7 +133,9 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
     [RelayCommand(AllowConcurrentExecutions=false)]
     private async Task PlayDocumentAsync(DocumentViewModel documentDownload, CancellationToken cancellationToken)
     {
-        // Linking the tokens lets both Stop and application shutdown cancel the URL request.
+        // Linking the tokens lets both Stop and application shutdown cancel the URL request. The
+        // previous document's source is done with, so it is disposed.
+        _cancellationToken?.Dispose();
         _cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, App.appCancellationTokenSource.Token);
         
         Dispatcher.CurrentDispatcher.Invoke((() =>
@@ -239,8 +249,7 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
         }
         if (_mp.IsSeekable)
         {
-            // The bound PositionSec is used here rather than the posSec argument.
-            _mp.Time = (long)(PositionSec * 1000d);
+            _mp.Time = (long)(posSec * 1000d);
         }
     }
 

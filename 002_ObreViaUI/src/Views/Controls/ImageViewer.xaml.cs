@@ -45,6 +45,8 @@ namespace ObreVia.UI.Views.Controls
         {
             InitializeComponent();
             Loaded += ImageViewer_Loaded;
+            // Loaded hooks the model again each time, so each unload unhooks it.
+            Unloaded += (_, __) => { if (_model != null) _model.ImageChanged -= _model_ImageChanged; };
             // Keeps the image fitted as the control resizes until the user takes over.
             SizeChanged += (_, __) => { if (_autoFit) Fit(); };
 
@@ -122,6 +124,15 @@ namespace ObreVia.UI.Views.Controls
         {
             if (Image.Source == null || e.ChangedButton != MouseButton.Left)
             {
+                return;
+            }
+
+            // A press handled here never reaches the MouseDown double-click handler, so a left
+            // double-click fits here instead of starting a pan.
+            if (e.ClickCount == 2)
+            {
+                Fit();
+                e.Handled = true;
                 return;
             }
 
