@@ -66,6 +66,14 @@ namespace ObreVia.Core.Tests
             Assert.Equal(TaskStatuses.CompleteWithIssues, refused.Status);
             Assert.Contains(source, refused.Info);
             Assert.Equal(documents, _fixture.Backend.Documents.Count);
+
+            // A folder of the same name already there, view only, keeps the files out and says so.
+            var reports = Path.Combine(BackendFixture.NewTempFolder(), "Reports");
+            Directory.CreateDirectory(reports);
+            File.WriteAllText(Path.Combine(reports, "report.txt"), "report");
+            var kept = await new DocumentUploader(tenant, client, CancellationToken.None).UploadToFolder(viewOnly, reports);
+            Assert.Equal(TaskStatuses.CompleteWithIssues, kept.Status);
+            Assert.Equal(documents, _fixture.Backend.Documents.Count);
         }
 
         [Fact]

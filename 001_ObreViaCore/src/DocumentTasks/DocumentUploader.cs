@@ -373,6 +373,12 @@ public class DocumentUploader
                         }, this._cancellationToken).ConfigureAwait(false);
                 }
             }
+            else
+            {
+                // An existing folder without the upload right keeps the files out; it is reported
+                // as a refused new folder is, so the task doesn't end as complete.
+                _uploaderResult.Info.Add(uploadTaskDescription.SrcFullPath);
+            }
         }
         catch (Exception x)
         {
