@@ -67,7 +67,7 @@ namespace ObreVia.UI.ViewModels.FileTasks
         
         private void BytesUploadedReport(ulong processed)
         {
-            // Reports that arrive after the uploader leaves the Running state are dropped, so a
+            // Reports that arrive after the uploader leaves the InProgress state are dropped, so a
             // finished or cancelled task keeps its last status.
             if(documentUploader.Status != TaskStatuses.InProgress)
                 return;
