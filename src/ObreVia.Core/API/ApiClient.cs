@@ -177,7 +177,7 @@ namespace ObreVia.Core.API
                 if (token == null)
                 {
                     WriteLog("Logger: CryptoProvider.LogIn: failed to get anti-forgery token");
-                    return await Task.FromResult(result);
+                    return result;
                 }
 
                 var trimmedToken = token.Trim('"');
@@ -217,7 +217,7 @@ namespace ObreVia.Core.API
                 {
                     WriteLog("Logger: CryptoProvider.LogIn: response is null");
                     cookiesFromLastLogin = null;
-                    return await Task.FromResult(new LoginResult());
+                    return new LoginResult();
                 }
 
                 try
@@ -240,7 +240,7 @@ namespace ObreVia.Core.API
                         {
                             result.TFARequired = true;
                             result.Success = false;
-                            return await Task.FromResult(result);
+                            return result;
                         }
                     }
 
@@ -314,7 +314,7 @@ namespace ObreVia.Core.API
                 _loginProcessEvent.Set();
                 client.Dispose();
             }
-            return await Task.FromResult(result);
+            return result;
         }
 
         private static string GetPasswordHashWithSalt(string password, string token)
@@ -357,7 +357,7 @@ namespace ObreVia.Core.API
             }
         }
 
-        private HttpClient NewHttpClientWithCookies() => _http;
+        private HttpClient HttpClientWithCookies() => _http;
 
         internal async Task<HttpResponseMessage> PostForms(string url, CancellationToken cancellationToken, HttpContent content, bool secondTry = false)
         {
@@ -371,7 +371,7 @@ namespace ObreVia.Core.API
 
         internal async Task<HttpResponseMessage> MakeRequest(string url, HttpMethod httpMethod, CancellationToken cancellationToken, HttpContent? content = null, bool secondTry = false)
         {
-            var client = NewHttpClientWithCookies();
+            var client = HttpClientWithCookies();
 
             HttpResponseMessage response;
             try
@@ -408,9 +408,9 @@ namespace ObreVia.Core.API
                         // A 401 triggers one relogin with the saved credentials, then a single
                         // retry marked secondTry so it cannot recurse again. The same HttpContent
                         // is sent a second time.
-                        var isUnauthorized = !secondTry && await TryRelogin();
+                        var reloggedIn = !secondTry && await TryRelogin();
 
-                        if (isUnauthorized)
+                        if (reloggedIn)
                         {
                             return await MakeRequest(url, httpMethod, cancellationToken, content, true).ConfigureAwait(false);
                         }
@@ -548,10 +548,10 @@ namespace ObreVia.Core.API
 
                 // Results are cached per tenant under the mygroups_ key. The meaning of the 5
                 // passed to the loader depends on AsyncCacheLoader.
-                return await _myUserGroupsForTenantLoader.GetAsync(async (cancalation) =>
+                return await _myUserGroupsForTenantLoader.GetAsync(async (cancellation) =>
                 {
                     var url = $"api/UserGroups/me?tenantId={tenantId}";
-                    using var response = await this.MakeRequest(url, HttpMethod.Get, cancalation).ConfigureAwait(false);
+                    using var response = await this.MakeRequest(url, HttpMethod.Get, cancellation).ConfigureAwait(false);
                     return (await response.ReadJsonObject<UserGroupResponse>().ConfigureAwait(false))?.UserGroups ?? new List<UserGroup>();
                 }, cacheKey, 5, cancellationToken);
             }
@@ -745,11 +745,10 @@ namespace ObreVia.Core.API
             try
             {
                 string checkSum;
-                // The variable is named md5 but holds SHA-256. The server receives the Base64
-                // SHA-256 of the encrypted chunk as CheckSum.
-                using (var md5 = SHA256.Create())
+                // The server receives the Base64 SHA-256 of the encrypted chunk as CheckSum.
+                using (var sha256 = SHA256.Create())
                 {
-                    checkSum = Convert.ToBase64String(md5.ComputeHash(content));
+                    checkSum = Convert.ToBase64String(sha256.ComputeHash(content));
                 }
                 var formContent = new MultipartFormDataContent
                 {
@@ -845,18 +844,18 @@ namespace ObreVia.Core.API
                                 // starting IV, which is derived from the chunk index. The
                                 // decryptor must use the same per-chunk IV and block layout.
                                 var payloadFixedIV = payloadArrayEncryptor.GetStartIV(chunkIndex);
-                                var rpres = (int)Math.Ceiling((decimal)dataLength / (decimal)chunk);
+                                var blocksCount = (int)Math.Ceiling((decimal)dataLength / chunk);
                                 var data = new List<byte>(fileChunk);
-                                for (int i = 0, done = 0; i < rpres; i++)
+                                for (int i = 0, done = 0; i < blocksCount; i++)
                                 {
                                     var chunkLength = Math.Min(chunk, dataLength - done);
 
-                                    byte[] c = new byte[chunkLength];
-                                    Array.Copy(dataContent, done, c, 0, chunkLength);
+                                    byte[] block = new byte[chunkLength];
+                                    Array.Copy(dataContent, done, block, 0, chunkLength);
 
-                                    var r = payloadArrayEncryptor.EncryptFunc(c, payloadFixedIV);
+                                    var encrypted = payloadArrayEncryptor.EncryptFunc(block, payloadFixedIV);
 
-                                    data.AddRange(r.EncryptedData!);
+                                    data.AddRange(encrypted.EncryptedData!);
                                     done += chunkLength;
                                 }
                                 if (ct.IsCancellationRequested)
@@ -967,26 +966,26 @@ namespace ObreVia.Core.API
 		internal async static Task<T> RetryAsync<T>(Func<Task<T>> func)
         {
             Exception? exception = null;
-            var attempsCount = 3;
-            for (var i = 0; i < attempsCount; i++)
+            var attemptsCount = 3;
+            for (var i = 0; i < attemptsCount; i++)
             {
                 try
                 {
                     var result = await func().ConfigureAwait(false);
                     return result;
                 }
-                catch (Exception x2)
+                catch (Exception x)
                 {
-                    if (i < attempsCount - 1)
+                    if (i < attemptsCount - 1)
                     {
                         Task.Delay(3000).Wait();
                         continue;
                     }
 
-                    if (x2 is not ApiClientException)
-                        x2 = new ApiClientException(x2.Message);
+                    if (x is not ApiClientException)
+                        x = new ApiClientException(x.Message);
 
-                    exception = x2;
+                    exception = x;
                 }
             }
 
@@ -1001,7 +1000,7 @@ namespace ObreVia.Core.API
 
                 using var response = await MakeRequest(url, HttpMethod.Get, cancellationToken).ConfigureAwait(false);
 
-                return await Task.FromResult((await response.ReadJsonObject<DocumentUserRoleRepsonse>().ConfigureAwait(false))?.DocumentUserRoles ?? Array.Empty<ImmutableDocumentUserRole>());
+                return (await response.ReadJsonObject<DocumentUserRoleResponse>().ConfigureAwait(false))?.DocumentUserRoles ?? Array.Empty<ImmutableDocumentUserRole>();
             }
             catch (Exception x)
             {

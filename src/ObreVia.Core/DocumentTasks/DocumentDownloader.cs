@@ -41,7 +41,7 @@ public class DocumentDownloader
     }
 
 
-    private ActionBlock<DownloadTaskDescription> fileDownlodQueue;
+    private ActionBlock<DownloadTaskDescription> fileDownloadQueue;
     private ActionBlock<DownloadFolderTaskDescription> folderRequestsQueue;
 
     public DocumentDownloader(
@@ -55,7 +55,7 @@ public class DocumentDownloader
         _apiClient = apiClient;
         _document = documentDownload;
 
-        fileDownlodQueue = new ActionBlock<DownloadTaskDescription>(
+        fileDownloadQueue = new ActionBlock<DownloadTaskDescription>(
             DownloadFile
             , new ExecutionDataflowBlockOptions()
             {
@@ -106,7 +106,7 @@ public class DocumentDownloader
                 Interlocked.Increment(ref _pendingFiles);
                 _totalBytes = (ulong)(_document.Size ?? 0);
 
-                fileDownlodQueue.Post(new DownloadTaskDescription
+                fileDownloadQueue.Post(new DownloadTaskDescription
                 {
                     Document = _document,
                     FullPath = fullFilePath,
@@ -119,13 +119,13 @@ public class DocumentDownloader
 
                 // if top object is file
                 folderRequestsQueue.Complete();
-                fileDownlodQueue.Complete();
+                fileDownloadQueue.Complete();
                 CalculatingComplete();
             }
 
 
             await folderRequestsQueue.Completion;
-            await fileDownlodQueue.Completion;
+            await fileDownloadQueue.Completion;
         }
         catch (Exception e)
         {
@@ -154,7 +154,7 @@ public class DocumentDownloader
         _downloadedResult.Status = Status;
 
 
-        return await Task.FromResult(_downloadedResult);
+        return _downloadedResult;
     }
 
     private void TaskStarted()
@@ -181,7 +181,7 @@ public class DocumentDownloader
 
             IDocumentTask downloadTask = TasksManager.PostTask(new DownloadTask(downloadTaskDescription, this._apiClient, cancellationToken));
 
-            downloadTask.CompletitionWaitHandler.Wait(cancellationToken);
+            downloadTask.CompletionWaitHandler.Wait(cancellationToken);
 
             if (!downloadTask.Success)
             {
@@ -209,8 +209,7 @@ public class DocumentDownloader
                 Status = TaskStatuses.InProgress;
             }
 
-            var userGroups = await _apiClient.GetMyUserGroupsForTenant(downloadTaskDescription.Folder.Tenant, cancellationToken);
-            var myGroups = userGroups;
+            var myGroups = await _apiClient.GetMyUserGroupsForTenant(downloadTaskDescription.Folder.Tenant, cancellationToken);
             bool canDownloadFolder =
                 _apiClient.IsCurrentUser(downloadTaskDescription.Folder.Owner) ||
                 downloadTaskDescription.Folder.SharedPermissions.Any(sp =>
@@ -274,7 +273,7 @@ public class DocumentDownloader
                         Interlocked.Add(ref _totalBytes, (ulong)(remoteFileOrFolder?.Size ?? 0));
 
                         Interlocked.Increment(ref _pendingFiles);
-                        fileDownlodQueue.Post(new DownloadTaskDescription
+                        fileDownloadQueue.Post(new DownloadTaskDescription
                         {
                             Document = remoteFileOrFolder,
                             FullPath = newFullPath,
@@ -295,7 +294,7 @@ public class DocumentDownloader
             {
                 // When last folder finishes, complete the file block so it can drain and finish.
                 folderRequestsQueue.Complete();
-                fileDownlodQueue.Complete();
+                fileDownloadQueue.Complete();
                 CalculatingComplete();
             }
         }

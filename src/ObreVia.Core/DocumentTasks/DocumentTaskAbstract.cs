@@ -14,7 +14,7 @@ public abstract class DocumentTaskAbstract<T> : IDocumentTask where T : class
         this.privateTokenSource = new CancellationTokenSource();
         this.linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(privateTokenSource.Token, cancellationToken);
         this.cancellationToken = linkedTokenSource.Token;
-        CompletitionWaitHandler = new ManualResetEventSlim(false);
+        CompletionWaitHandler = new ManualResetEventSlim(false);
     }
 
     public async Task ExecuteTaskAsync()
@@ -22,8 +22,7 @@ public abstract class DocumentTaskAbstract<T> : IDocumentTask where T : class
         try
         {
             TaskStartedAction?.Invoke();
-            bool success = await ExecuteTaskInternalAsync().ConfigureAwait(false);
-            this.Success = success;
+            this.Success = await ExecuteTaskInternalAsync().ConfigureAwait(false);
         }
         catch (Exception x)
         {
@@ -31,14 +30,14 @@ public abstract class DocumentTaskAbstract<T> : IDocumentTask where T : class
         }
         finally
         {
-            CompletitionWaitHandler.Set();
+            CompletionWaitHandler.Set();
             TaskCompleteAction?.Invoke(this.Success);
             // Unregisters from the caller's long-lived token once the task has run.
             linkedTokenSource.Dispose();
 
             try
             {
-                var task = Task.Run(() =>
+                _ = Task.Run(() =>
                 {
                     this.Finally();
                 });
@@ -66,7 +65,7 @@ public abstract class DocumentTaskAbstract<T> : IDocumentTask where T : class
 
     protected abstract Task<bool> ExecuteTaskInternalAsync();
 
-    public ManualResetEventSlim CompletitionWaitHandler { get; private set; }
+    public ManualResetEventSlim CompletionWaitHandler { get; private set; }
     public bool Success { get; private set; }
 
     protected T TaskObject { get; private set; }

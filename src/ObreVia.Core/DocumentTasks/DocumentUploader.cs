@@ -21,13 +21,13 @@ public class DocumentUploader
 
     private Guid taskId = Guid.NewGuid();
 
-    private ConcurrentBag<string> _caheKeys = new ConcurrentBag<string>();
+    private ConcurrentBag<string> _cacheKeys = new ConcurrentBag<string>();
     private AsyncCacheLoader<string, List<DocumentDownload>> _folderContentLoaders = new AsyncCacheLoader<string, List<DocumentDownload>>();
 
-    private string GetCackeKey(Virtual_ID folderId)
+    private string GetCacheKey(Virtual_ID folderId)
     {
         string key = $"{taskId}-fc-{folderId}";
-        _caheKeys.Add(key);
+        _cacheKeys.Add(key);
         return key;
     }
 
@@ -141,7 +141,7 @@ public class DocumentUploader
         {
             Task.Run(() =>
             {
-                foreach (var item in _caheKeys)
+                foreach (var item in _cacheKeys)
                 {
                     MemoryCacheService.Remove(item);
                 }
@@ -169,7 +169,7 @@ public class DocumentUploader
         _uploaderResult.Status = Status;
 
 
-        return await Task.FromResult(_uploaderResult);
+        return _uploaderResult;
     }
 
     private async Task UploadFile(UploadTaskDescription uploadTaskDescription)
@@ -211,7 +211,7 @@ public class DocumentUploader
 
             var uploadTask = TasksManager.PostTask(new UploadTask(uploadTaskDescription, this._apiClient, _cancellationToken));
 
-            uploadTask.CompletitionWaitHandler.Wait(_cancellationToken);
+            uploadTask.CompletionWaitHandler.Wait(_cancellationToken);
 
             if (uploadTaskDescription.Result != null)
             {
@@ -298,7 +298,7 @@ public class DocumentUploader
 
                 var uploadFolderTask = TasksManager.PostTask(new UploadTask(uploadTaskDescription, this._apiClient, _cancellationToken));
 
-                uploadFolderTask.CompletitionWaitHandler.Wait(_cancellationToken);
+                uploadFolderTask.CompletionWaitHandler.Wait(_cancellationToken);
 
                 if (!uploadFolderTask.Success || uploadTaskDescription.Result == null)
                 {
@@ -399,8 +399,7 @@ public class DocumentUploader
     {
         var folderId = folder.Id;
 
-        var userGroups = await _apiClient.GetMyUserGroupsForTenant(folder.Tenant, _cancellationToken);
-        var myGroups = userGroups;
+        var myGroups = await _apiClient.GetMyUserGroupsForTenant(folder.Tenant, _cancellationToken);
         bool canPerformOperation =
             !folderId.IsVirtual &&
             (_apiClient.IsCurrentUser(folder.Owner) ||
@@ -413,9 +412,9 @@ public class DocumentUploader
 
     private async Task<List<DocumentDownload>> GetFolderContent(Virtual_ID folderId)
     {
-        string internalCacheKey = GetCackeKey(folderId);
-        var task = await this._folderContentLoaders.GetAsync(
-            async cancalation =>
+        string internalCacheKey = GetCacheKey(folderId);
+        return await this._folderContentLoaders.GetAsync(
+            async cancellation =>
             {
                 List<DocumentDownload> result = new List<DocumentDownload>();
                 int skip = 0;
@@ -425,7 +424,7 @@ public class DocumentUploader
                 do
                 {
                     downloads.Clear();
-                    downloads = await _apiClient.GetFolderContent<DocumentDownload>(folderId, skip, top, cancalation)
+                    downloads = await _apiClient.GetFolderContent<DocumentDownload>(folderId, skip, top, cancellation)
                         .ConfigureAwait(false);
                     result.AddRange(downloads);
                     skip += downloads.Count;
@@ -435,8 +434,6 @@ public class DocumentUploader
                 return result;
             }, internalCacheKey, 5, _cancellationToken
         );
-
-        return task;
     }
 
     public class UploadTaskDescription

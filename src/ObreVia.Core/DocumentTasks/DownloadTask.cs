@@ -33,20 +33,20 @@ namespace ObreVia.Core.DocumentTasks
 
         protected override async Task<bool> ExecuteTaskInternalAsync()
         {
-            var fileInfo = TaskObject.Document;
+            var document = TaskObject.Document;
             // A file already at the target path counts as done, and its full size is reported so
             // progress totals still add up.
             if (File.Exists(TaskObject.FullPath))
             {
-                DownloadBytesReportAction?.Invoke((ulong)fileInfo.Size.GetValueOrDefault());
+                DownloadBytesReportAction?.Invoke((ulong)document.Size.GetValueOrDefault());
                 return true;
             }
 
-            using var _downloadDocumentWorker = await apiClient.GetDocumentDownloadWorkerAsync(fileInfo, cancellationToken, 0).ConfigureAwait(false);
+            using var downloadDocumentWorker = await apiClient.GetDocumentDownloadWorkerAsync(document, cancellationToken, 0).ConfigureAwait(false);
 
             // The temp name comes from the physical document id, so a retry of the same document
             // finds and appends to the same partial file.
-            tempFile = Path.Combine(Path.GetDirectoryName(TaskObject.FullPath), $"{fileInfo.PhysicalDocument.Value}.df_unconfirmed");
+            tempFile = Path.Combine(Path.GetDirectoryName(TaskObject.FullPath), $"{document.PhysicalDocument.Value}.df_unconfirmed");
             var fileMode = FileMode.OpenOrCreate;
             var startFromChunk = 0;
             int chunkOffset = 0;
@@ -58,19 +58,19 @@ namespace ObreVia.Core.DocumentTasks
                 DownloadBytesReportAction?.Invoke((ulong)offset);
                 // Resume point: a 2500-byte temp file with 1000-byte chunks restarts at chunk 2
                 // and skips its first 500 bytes, since chunks 0 and 1 are already on disk.
-                startFromChunk = (int)(offset / _downloadDocumentWorker.PhysicalDocument.fileChunkSize);
+                startFromChunk = (int)(offset / downloadDocumentWorker.PhysicalDocument.fileChunkSize);
                 // Warms the cache for the resume chunk before the loop fetches it again. A temp file
                 // that already holds every chunk has no resume chunk.
-                if (startFromChunk < _downloadDocumentWorker.PhysicalDocument.count)
-                    await MemoryCacheService.GetCacheAsync(async () => await _downloadDocumentWorker.GetChunkDecryptedData(startFromChunk).ConfigureAwait(false), $"{_downloadDocumentWorker.PhysicalDocument}_{startFromChunk}", 3, false).ConfigureAwait(false);
-                chunkOffset = (int)(offset % _downloadDocumentWorker.PhysicalDocument.fileChunkSize);
+                if (startFromChunk < downloadDocumentWorker.PhysicalDocument.count)
+                    await MemoryCacheService.GetCacheAsync(async () => await downloadDocumentWorker.GetChunkDecryptedData(startFromChunk).ConfigureAwait(false), $"{downloadDocumentWorker.PhysicalDocument}_{startFromChunk}", 3, false).ConfigureAwait(false);
+                chunkOffset = (int)(offset % downloadDocumentWorker.PhysicalDocument.fileChunkSize);
             }
 
             using var file = File.Open(tempFile, fileMode, FileAccess.Write, FileShare.Read);
-            for (int i = startFromChunk; i < _downloadDocumentWorker.PhysicalDocument.count; i++)
+            for (int i = startFromChunk; i < downloadDocumentWorker.PhysicalDocument.count; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var chunk = await _downloadDocumentWorker.GetChunkDecryptedData(i);
+                var chunk = await downloadDocumentWorker.GetChunkDecryptedData(i);
 
                 // Only the first chunk after a resume is trimmed by chunkOffset; every later chunk
                 // is written whole.
@@ -78,7 +78,7 @@ namespace ObreVia.Core.DocumentTasks
                 await file.WriteAsync(fileContent);
                 
                 //Confirm the chunk as a completed download...
-                _downloadDocumentWorker.ChunkComplete(i);
+                downloadDocumentWorker.ChunkComplete(i);
                                                
                 // Resetting here keeps the trim from applying to any chunk after the first.
                 if (chunkOffset > 0) { chunkOffset = 0; }
@@ -88,16 +88,16 @@ namespace ObreVia.Core.DocumentTasks
             }
             file.Close();
 
-            if (fileInfo.Size.HasValue)
+            if (document.Size.HasValue)
             {
                 FileInfo info = new FileInfo(tempFile);
                 var size = info.Length;
                 // A size mismatch throws and deletes the temp file: a later run would take its
                 // bytes as finished chunks and fail the same check again.
-                if (size != fileInfo.Size.Value)
+                if (size != document.Size.Value)
                 {
                     File.Delete(tempFile);
-                    throw new IOException($"Downloaded {size} bytes, expected {fileInfo.Size.Value} for '{fileInfo.Name}'");
+                    throw new IOException($"Downloaded {size} bytes, expected {document.Size.Value} for '{document.Name}'");
                 }
             }
 
@@ -105,8 +105,8 @@ namespace ObreVia.Core.DocumentTasks
             {
                 // Timestamps are set before the move so the final file carries the upload date
                 // from the moment it appears.
-                fi.LastWriteTimeUtc = fileInfo.UploadDate.Value;
-                fi.CreationTimeUtc = fileInfo.UploadDate.Value;
+                fi.LastWriteTimeUtc = document.UploadDate.Value;
+                fi.CreationTimeUtc = document.UploadDate.Value;
                 fi.Attributes = FileAttributes.Normal;
             }
 

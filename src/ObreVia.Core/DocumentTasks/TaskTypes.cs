@@ -10,7 +10,7 @@ namespace ObreVia.Core.DocumentTasks
 
     public delegate void ProcessedBytesReportDelegate(ulong processedBytes);
 
-    public delegate void CalculatingCompleteDelegate(ulong totlBytes);
+    public delegate void CalculatingCompleteDelegate(ulong totalBytes);
 
     /// <summary>
     /// The member order fixes the underlying integer values, so reordering changes any stored or
@@ -34,7 +34,7 @@ namespace ObreVia.Core.DocumentTasks
         /// <summary>
         /// Signalled once the task finishes, so callers can block on it.
         /// </summary>
-        ManualResetEventSlim CompletitionWaitHandler { get; }
+        ManualResetEventSlim CompletionWaitHandler { get; }
         bool Success { get; }
         Task ExecuteTaskAsync();
         void Cancel();

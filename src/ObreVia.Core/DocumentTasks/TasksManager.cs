@@ -9,13 +9,13 @@ public static class TasksManager
     private static ActionBlock<IDocumentTask> tasksQueue;
     private static CancellationToken cancellation;
 
-    public static void Init(CancellationToken cancellationToken, int maxConcurentTasks = 10)
+    public static void Init(CancellationToken cancellationToken, int maxConcurrentTasks = 10)
     {
-        // Tasks run at most maxConcurentTasks at a time; cancelling the token stops the block from
+        // Tasks run at most maxConcurrentTasks at a time; cancelling the token stops the block from
         // taking further items.
         tasksQueue = new ActionBlock<IDocumentTask>(ExecuteTask, new ExecutionDataflowBlockOptions
         {
-            MaxDegreeOfParallelism = maxConcurentTasks,
+            MaxDegreeOfParallelism = maxConcurrentTasks,
             CancellationToken = cancellationToken
         });
         TasksManager.cancellation = cancellationToken;

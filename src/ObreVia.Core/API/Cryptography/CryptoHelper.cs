@@ -28,9 +28,9 @@ namespace ObreVia.Core.API.Cryptography
         /// </summary>
         private static readonly int ivSize = 3, keySize = 8, saltSize = 8;
 
-        private static string DecryptString(byte[] key, byte[] pt, byte[] iv)
+        private static string DecryptString(byte[] key, byte[] cipherText, byte[] iv)
         {
-            var output = DecryptData(key, pt, iv);
+            var output = DecryptData(key, cipherText, iv);
             return output == null ? null : Encoding.UTF8.GetString(output, 0, output.Length);
         }
 
@@ -38,13 +38,13 @@ namespace ObreVia.Core.API.Cryptography
         /// Returns null on any failure, including a wrong key or a failed CCM tag check, so callers
         /// must test for null instead of catching.
         /// </summary>
-        internal static byte[] DecryptData(byte[] key, byte[] pt, byte[] iv)
+        internal static byte[] DecryptData(byte[] key, byte[] cipherText, byte[] iv)
         {
             try
             {
                 var cipher = CipherUtilities.GetCipher("AES/CCM/NoPadding");
                 cipher.Init(false, new ParametersWithIV(ParameterUtilities.CreateKeyParameter("AES", key), iv));
-                var output = cipher.DoFinal(pt);
+                var output = cipher.DoFinal(cipherText);
                 return output;
             }
             catch (Exception)
@@ -79,19 +79,19 @@ namespace ObreVia.Core.API.Cryptography
         {
             // Coordinates and private key are hex strings with a two-character prefix that
             // Substring(2) drops.
-            var iecPoint = Org.BouncyCastle.Asn1.Sec.SecNamedCurves.GetByName(secureCurveName).Curve.CreatePoint(
+            var peerPoint = Org.BouncyCastle.Asn1.Sec.SecNamedCurves.GetByName(secureCurveName).Curve.CreatePoint(
                 new Org.BouncyCastle.Math.BigInteger(publicKeyPair.publicKeyX.Substring(2), 16),
                 new Org.BouncyCastle.Math.BigInteger(publicKeyPair.publicKeyY.Substring(2), 16));
-            var biginetA = new Org.BouncyCastle.Math.BigInteger(privateKey.Substring(2), 16);
-            var pointG = iecPoint.Multiply(biginetA);
-            pointG = pointG.Normalize();
+            var privateScalar = new Org.BouncyCastle.Math.BigInteger(privateKey.Substring(2), 16);
+            var sharedPoint = peerPoint.Multiply(privateScalar);
+            sharedPoint = sharedPoint.Normalize();
             // Hex digits are lowercase with no leading zeros and no padding, so peers must hash
             // exactly the same text.
-            var msg = ConcatSecret(pointG.XCoord.ToBigInteger().ToString(16), pointG.YCoord.ToBigInteger().ToString(16));
-            var mac = new Sha256Digest();
-            mac.BlockUpdate(msg, 0, msg.Length);
-            byte[] result = new byte[mac.GetDigestSize()];
-            mac.DoFinal(result, 0);
+            var msg = ConcatSecret(sharedPoint.XCoord.ToBigInteger().ToString(16), sharedPoint.YCoord.ToBigInteger().ToString(16));
+            var digest = new Sha256Digest();
+            digest.BlockUpdate(msg, 0, msg.Length);
+            byte[] result = new byte[digest.GetDigestSize()];
+            digest.DoFinal(result, 0);
             return result;
         }
 
@@ -156,8 +156,8 @@ namespace ObreVia.Core.API.Cryptography
         public static string GetPrivateKey(MetadataModel metadata, string password)
         {
             var privateKeySecurity = metadata.privateKeySecurity.Base64ToObject<PrivateKeySecurity>();
-            var derriedKey = DeriveKeyFromPassword(Encoding.UTF8.GetBytes(password), privateKeySecurity.salt.Base64ToData());
-            var privateKey = DecryptString(derriedKey, metadata.privateKeyData.Base64ToData(), privateKeySecurity.iv.Base64ToData());
+            var derivedKey = DeriveKeyFromPassword(Encoding.UTF8.GetBytes(password), privateKeySecurity.salt.Base64ToData());
+            var privateKey = DecryptString(derivedKey, metadata.privateKeyData.Base64ToData(), privateKeySecurity.iv.Base64ToData());
             if (privateKey == null)
                 throw new Exception("Exception raised in {0}:\nDecryptString returned null");
             return privateKey;
@@ -217,18 +217,18 @@ namespace ObreVia.Core.API.Cryptography
         /// Reverses byte order inside each 4-byte word, so [1,2,3,4,5,6,7,8] becomes
         /// [4,3,2,1,8,7,6,5]; the length must be a multiple of 4 or indexing goes out of range.
         /// </summary>
-        internal static byte[] Regroup(byte[] keyKey)
+        internal static byte[] Regroup(byte[] key)
         {
-            var regrouptKey = new List<byte>();
+            var regroupedKey = new List<byte>();
             // reverse the groups of bytes,
-            for (int c = 0; c < keyKey.Length; c += 4)
+            for (int c = 0; c < key.Length; c += 4)
             {
-                regrouptKey.Add(keyKey[c + 3]);
-                regrouptKey.Add(keyKey[c + 2]);
-                regrouptKey.Add(keyKey[c + 1]);
-                regrouptKey.Add(keyKey[c]);
+                regroupedKey.Add(key[c + 3]);
+                regroupedKey.Add(key[c + 2]);
+                regroupedKey.Add(key[c + 1]);
+                regroupedKey.Add(key[c]);
             }
-            return regrouptKey.ToArray();
+            return regroupedKey.ToArray();
         }
 
         /// <summary>
@@ -240,8 +240,8 @@ namespace ObreVia.Core.API.Cryptography
             var keyChainObject = contentSecurity.Base64ToObject<Security>();
             var salt = keyChainObject.salt.Base64ToData();
             var secret = GetMetadataSecret(salt, publicKeyPair, privateKey);
-            var decomKey = DeriveKeyFromSecret(secret, salt);
-            var decryptedKey = DecryptData(decomKey, keyChainObject.key.Base64ToData(), keyChainObject.keyIV.Base64ToData());
+            var derivedKey = DeriveKeyFromSecret(secret, salt);
+            var decryptedKey = DecryptData(derivedKey, keyChainObject.key.Base64ToData(), keyChainObject.keyIV.Base64ToData());
             return decryptedKey;
         }
 

@@ -63,10 +63,10 @@ namespace ObreVia.Core.API.Cryptography
         public byte[] GetStartIV(int chunkNum)
         {
             var iv = Enumerable.Repeat((byte)0, 12).ToArray();
-            var zBuffer = BitConverter.GetBytes(chunkNum);
+            var chunkNumBytes = BitConverter.GetBytes(chunkNum);
             if (!BitConverter.IsLittleEndian)
-                Array.Reverse(zBuffer);
-            Array.Copy(zBuffer, iv, zBuffer.Length);
+                Array.Reverse(chunkNumBytes);
+            Array.Copy(chunkNumBytes, iv, chunkNumBytes.Length);
             return iv;
         }
     }

@@ -73,34 +73,34 @@ namespace ObreVia.Core.API.Cryptography.Decryptors
 
             while (encIndex < encData.Length)
             {
-                var encDataC = new byte[Math.Min(PhysicalDocument.chunkSize, encData.Length - encIndex)];
-                Array.Copy(encData, encIndex, encDataC, 0, encDataC.Length);
+                var segment = new byte[Math.Min(PhysicalDocument.chunkSize, encData.Length - encIndex)];
+                Array.Copy(encData, encIndex, segment, 0, segment.Length);
 
-                encIndex += encDataC.Length;
+                encIndex += segment.Length;
 
-                encDataC = Decrypt(encDataC, iv);
+                segment = Decrypt(segment, iv);
 
-                Array.Copy(encDataC, 0, decData, decIndex, encDataC.Length);
+                Array.Copy(segment, 0, decData, decIndex, segment.Length);
 
-                decIndex += encDataC.Length;
-                decLength += encDataC.Length;
+                decIndex += segment.Length;
+                decLength += segment.Length;
             }
             // The plaintext is shorter than the ciphertext by one tag per segment, so only the
             // bytes actually written are returned.
             return decData.Take(decLength).ToArray();
         }
 
-        protected static byte[] Regroup(byte[] keyKey)
+        protected static byte[] Regroup(byte[] key)
         {
-            var regrouptKey = new List<byte>();
-            for (int c = 0; c < keyKey.Length; c += 4)
+            var regroupedKey = new List<byte>();
+            for (int c = 0; c < key.Length; c += 4)
             {
-                regrouptKey.Add(keyKey[c + 3]);
-                regrouptKey.Add(keyKey[c + 2]);
-                regrouptKey.Add(keyKey[c + 1]);
-                regrouptKey.Add(keyKey[c]);
+                regroupedKey.Add(key[c + 3]);
+                regroupedKey.Add(key[c + 2]);
+                regroupedKey.Add(key[c + 1]);
+                regroupedKey.Add(key[c]);
             }
-            return regrouptKey.ToArray();
+            return regroupedKey.ToArray();
         }
 
         /// <summary>

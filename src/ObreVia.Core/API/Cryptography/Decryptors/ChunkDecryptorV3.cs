@@ -46,11 +46,11 @@ namespace ObreVia.Core.API.Cryptography.Decryptors
         {
             var iv = Enumerable.Repeat((byte)0, 12).ToArray();
 
-            var zBuffer = BitConverter.GetBytes(chunkNumber);
+            var chunkNumBytes = BitConverter.GetBytes(chunkNumber);
             if (!BitConverter.IsLittleEndian)
-                Array.Reverse(zBuffer);
+                Array.Reverse(chunkNumBytes);
 
-            Array.Copy(zBuffer, iv, zBuffer.Length);
+            Array.Copy(chunkNumBytes, iv, chunkNumBytes.Length);
 
             return iv;
         }

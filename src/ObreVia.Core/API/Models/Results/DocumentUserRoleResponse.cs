@@ -4,7 +4,7 @@ namespace ObreVia.Core.API.Models.Results;
 /// <summary>
 /// Class model used to parse the response from the document user roles request
 /// </summary>
-internal class DocumentUserRoleRepsonse
+internal class DocumentUserRoleResponse
 {
     /// <summary>
     /// DocumentUserRoles collection
