@@ -6,7 +6,7 @@ using System.Windows.Media;
 
 namespace ObreVia.UI.Converters
 {
-    public class BoolToBrashMVConverter : System.Windows.Data.IMultiValueConverter
+    public class BoolToBrushMVConverter : System.Windows.Data.IMultiValueConverter
     {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {

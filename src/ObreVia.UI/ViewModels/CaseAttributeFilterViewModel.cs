@@ -45,9 +45,9 @@ namespace ObreVia.UI.ViewModels
         /// <summary>
         /// Records the current value as applied; later edits compare against this snapshot.
         /// </summary>
-        public void SetApplyed()
+        public void SetApplied()
         {
-            this.lastApliedValues = this.GetValueAsString();
+            this.lastAppliedValues = this.GetValueAsString();
             HasPendingChange = false;
         }
         public CaseAttributeFilterViewModel(CaseAttribute caseAttribute)
@@ -61,14 +61,14 @@ namespace ObreVia.UI.ViewModels
         [RelayCommand]
         private void Apply()
         {
-            this.SetApplyed();
+            this.SetApplied();
             SearchCommand?.Execute(null);
         }
 
         [ObservableProperty]
         private CaseAttributeSelectionValue selectedOption;
 
-        private string? lastApliedValues = null;
+        private string? lastAppliedValues = null;
 
         public List<CaseAttributeSelectionValue> Options { get => this.Attribute.Values; }
 
@@ -82,31 +82,31 @@ namespace ObreVia.UI.ViewModels
         partial void OnStringValueChanged(string? value)
         {
             this.HasValue = !string.IsNullOrWhiteSpace(value);
-            this.HasPendingChange = string.Equals(this.lastApliedValues, this.GetValueAsString()) == false;
+            this.HasPendingChange = string.Equals(this.lastAppliedValues, this.GetValueAsString()) == false;
         }
 
         partial void OnNumberValueChanged(long? value)
         {
             this.HasValue = value.HasValue;
-            this.HasPendingChange = string.Equals(this.lastApliedValues, this.GetValueAsString()) == false;
+            this.HasPendingChange = string.Equals(this.lastAppliedValues, this.GetValueAsString()) == false;
         }
 
         partial void OnDateValueChanged(DateTime? value)
         {
             this.HasValue = value.HasValue;
-            this.HasPendingChange = string.Equals(this.lastApliedValues, this.GetValueAsString()) == false;
+            this.HasPendingChange = string.Equals(this.lastAppliedValues, this.GetValueAsString()) == false;
         }
 
         partial void OnUserValueChanged(Guid? value)
         {
             this.HasValue = value.HasValue;
-            this.HasPendingChange = string.Equals(this.lastApliedValues, this.GetValueAsString()) == false;
+            this.HasPendingChange = string.Equals(this.lastAppliedValues, this.GetValueAsString()) == false;
         }
 
         partial void OnSelectedOptionChanged(CaseAttributeSelectionValue? value)
         {
             this.HasValue = value != null;
-            this.HasPendingChange = string.Equals(this.lastApliedValues, this.GetValueAsString()) == false;
+            this.HasPendingChange = string.Equals(this.lastAppliedValues, this.GetValueAsString()) == false;
         }
 
         [RelayCommand]

@@ -190,7 +190,7 @@ namespace ObreVia.UI.ViewModels
         /// The owner can always download and can upload only into folders. Anyone else needs a
         /// shared permission whose role allows the action and whose group is one of theirs.
         /// </summary>
-        public void SetRigthsFlags(ApiClient apiClient, List<UserGroup> myUserGroups)
+        public void SetRightsFlags(ApiClient apiClient, List<UserGroup> myUserGroups)
         {
             if (apiClient.IsCurrentUser(this.Owner))
             {

@@ -162,7 +162,7 @@ public partial class FiltersPanelViewModel : ObservableObject, INotifyPropertyCh
             _selectedProfile = all;
             CaseProfileViews.Add(all);
 
-            var selectedTenatntCaseProfile = value.SelectedFilterProfile;
+            var selectedTenantCaseProfile = value.SelectedFilterProfile;
             if ((value.FiltersProfilesViewModels?.Count ?? 0) > 0)
             {
                 foreach (var caseProfileView in value.FiltersProfilesViewModels!.OrderBy(d => d.Order))
@@ -170,7 +170,7 @@ public partial class FiltersPanelViewModel : ObservableObject, INotifyPropertyCh
                     CaseProfileViews.Add(caseProfileView); 
                     // The tenant stores its selected profile as a string, so the Guid is compared
                     // in its string form; without a match, "Show all attributes" stays selected.
-                    if (caseProfileView.Id.ToString().Equals(selectedTenatntCaseProfile))
+                    if (caseProfileView.Id.ToString().Equals(selectedTenantCaseProfile))
                     {
                         caseProfileView.IsSelected = true;
                         all.IsSelected = false;
@@ -215,7 +215,7 @@ public partial class FiltersPanelViewModel : ObservableObject, INotifyPropertyCh
                 if (filter.HasValue)
                 {
                     filter.ClearCommand.Execute(null);
-                    filter.SetApplyed();
+                    filter.SetApplied();
                     applied = true;
                 }
             }

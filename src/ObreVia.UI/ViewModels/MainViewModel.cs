@@ -30,8 +30,8 @@ namespace ObreVia.UI.ViewModels
         // Whether page 0 came from the search endpoint, so each next page comes from the same one.
         private bool _isSearchPaging;
         private System.Windows.Forms.FolderBrowserDialog _folderBrowserDialog;
-        private CommonOpenFileDialog _openFilesDilog;
-        private CommonOpenFileDialog _openFoldersDilog;
+        private CommonOpenFileDialog _openFilesDialog;
+        private CommonOpenFileDialog _openFoldersDialog;
         #region Public properties
 
         [ObservableProperty]
@@ -390,7 +390,6 @@ namespace ObreVia.UI.ViewModels
         [RelayCommand]
         private async Task UnifiedSearchAsync(string query, CancellationToken cancellation)
         {
-            // guard
             if (SelectedTenant == null) return;
             if (string.IsNullOrWhiteSpace(query))
             {
@@ -466,14 +465,14 @@ namespace ObreVia.UI.ViewModels
                 return;
             }
 
-            // setup CTS & loading flags
+            // Sets up the token source and the loading flags.
 
             _currentTenantTokenSource?.Cancel();
             _currentTenantTokenSource = new CancellationTokenSource();
             var token = _currentTenantTokenSource.Token;
             // Each per-attribute request stops on logout, on cancel of this command, or when a
             // newer tenant-level search replaces this one.
-            var linkedCts = CancellationTokenSource
+            var linkedToken = CancellationTokenSource
                 .CreateLinkedTokenSource(_mainWindowTokenSource.Token, cancellation, token)
                 .Token;
 
@@ -490,7 +489,7 @@ namespace ObreVia.UI.ViewModels
 
             try
             {
-                // ——— 1) build one request per attribute filter
+                // One request per attribute filter.
                 var fetchTasks = perFieldFilters
                     .Select(async filter =>
                     {
@@ -504,13 +503,13 @@ namespace ObreVia.UI.ViewModels
                                 Tenant = SelectedTenant.Id,
                                 Skip = 0,
                                 Top = PageSize,
-                                StartFolder = null,     // <-- no folder filter
+                                StartFolder = null,
                                 AttributeFilters =
                             {
-                                filter                       // <-- filter by that single field
+                                filter
                             }
                             };
-                            return await _api.SearchDocuments<DocumentViewModel>(perFieldReq, linkedCts);
+                            return await _api.SearchDocuments<DocumentViewModel>(perFieldReq, linkedToken);
                         }
                         catch (TaskCanceledException)
                         {
@@ -540,9 +539,9 @@ namespace ObreVia.UI.ViewModels
                 }
 
                 // If something requested a new search, bail out silently
-                if (linkedCts.IsCancellationRequested) return;
+                if (linkedToken.IsCancellationRequested) return;
 
-                // ——— 2) merge & dedupe client-side
+                // Merged and deduplicated here, on the client.
                 var seen = new HashSet<string>();
                 var merged = new List<DocumentViewModel>();
                 foreach (var batch in allResults)
@@ -556,14 +555,14 @@ namespace ObreVia.UI.ViewModels
                     }
                 }
 
-                var userGroups = await _api.GetMyUserGroupsForTenant(SelectedTenant.Id, linkedCts);
+                var userGroups = await _api.GetMyUserGroupsForTenant(SelectedTenant.Id, linkedToken);
 
-                // ——— 3) apply CanDownload & CanUploadToFolder rules
+                // Sets CanDownload and CanUploadToFolder on each row.
                 foreach (var doc in merged)
                 {
                     if (doc.IsFolder)
                     {
-                        doc.SetRigthsFlags(_api, userGroups);
+                        doc.SetRightsFlags(_api, userGroups);
                     }
                     else // If is document
                     {
@@ -572,15 +571,15 @@ namespace ObreVia.UI.ViewModels
                     }
                 }
 
-                // ——— 4) mark “last page” and reset your paging state
-                _isLastPage = true;      // <-- always true now
+                // The merged list is the only page, so paging starts over.
+                _isLastPage = true;
                 _currentPage = 0;
 
                 // If something requested a new search, bail out silently
-                if (linkedCts.IsCancellationRequested)
+                if (linkedToken.IsCancellationRequested)
                     return;
 
-                // ——— 5) feed the merged list into Documents
+                // Feeds the merged list into Documents.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     foreach (var doc in merged)
@@ -622,7 +621,7 @@ namespace ObreVia.UI.ViewModels
         private async Task LoadFolderPageAsync(DocumentViewModel folder, bool reset, CancellationToken cancellation, bool isSearchCall = false)
         {
             if (SelectedTenant == null) return;
-            // 1) Immediate UI reset on UI thread
+            // Immediate UI reset on the UI thread.
             Application.Current.Dispatcher.Invoke(() =>
             {
                 IsLoading = true;
@@ -632,7 +631,7 @@ namespace ObreVia.UI.ViewModels
                 CanUpload = (folder?.CanUploadToFolder ?? false) && ShowNavigation;
                 IsAnySelected = false;
             });
-            // 2) Reset paging state / parent list if requested
+            // Resets the paging state and the parent list if requested.
             if (reset)
             {
                 if (folder != null)
@@ -709,7 +708,7 @@ namespace ObreVia.UI.ViewModels
                     .CreateLinkedTokenSource(_mainWindowTokenSource.Token, cancellation,_currentTenantTokenSource.Token);
                 var requestToken = requestSource.Token;
 
-                // 3) Fetch one page of documents off the UI thread
+                // Fetches one page of documents off the UI thread.
                 List<DocumentViewModel> searchResult;
                 // The top level and filtered views use the search endpoint with the stored
                 // filters. Plain folder browsing lists the folder by id.
@@ -735,7 +734,7 @@ namespace ObreVia.UI.ViewModels
                 {
                     if (doc.IsFolder)
                     {                        
-                        doc.SetRigthsFlags(_api, userGroups);
+                        doc.SetRightsFlags(_api, userGroups);
                     }
                     else
                     {
@@ -744,7 +743,7 @@ namespace ObreVia.UI.ViewModels
                     }
                 }
 
-                // 5) Determine whether this is the last page
+                // Determines whether this is the last page.
                 _isLastPage = searchResult.Count < PageSize;
                 if (requestToken.IsCancellationRequested)
                 {
@@ -813,24 +812,23 @@ namespace ObreVia.UI.ViewModels
         }
         partial void OnSelectedTenantChanged(TenantViewModel? value)
         {
-            var newTenant = value;
             // Any load still running for the previous tenant is cancelled before the lists are
             // cleared, so its results cannot come back in.
             _currentTenantTokenSource?.Cancel();
             ClearHistory();
             Application.Current.Dispatcher.Invoke(() =>
             {
-                FiltersPanel.SelectedTenant = newTenant;
+                FiltersPanel.SelectedTenant = value;
                 Documents.Clear();
                 ParentFolders.Clear();
                 ShowNavigation = false;
                 CanUpload = false;
                 AnyContentLevelFilter = false;
             });
-            if (newTenant == null)
+            if (value == null)
                 return;
 
-            _searchDocumentsRequest.Tenant = newTenant.Id;
+            _searchDocumentsRequest.Tenant = value.Id;
             // A new list instead of Clear gives the new tenant no filters carried over from the
             // last one.
             _searchDocumentsRequest.AttributeFilters = new List<Core.API.Models.Requests.CsiFilter>();
@@ -881,7 +879,7 @@ namespace ObreVia.UI.ViewModels
                 if (f.HasValue)
                 {
                     f.ClearCommand.Execute(null);
-                    f.SetApplyed();
+                    f.SetApplied();
                 }
             }
 
@@ -951,7 +949,7 @@ namespace ObreVia.UI.ViewModels
         {
             if (vm == null) return;
 
-            // 1a) Folder rows: navigate into them
+            // Folder rows: navigate into them.
             if (vm.IsFolder)
             {
                 if (NavigateToFolderCommand.CanExecute(vm))
@@ -959,11 +957,11 @@ namespace ObreVia.UI.ViewModels
                 return;
             }
 
-            // 2a) File rows with unsupported extension → ignore
+            // File rows with an unsupported extension are ignored.
             if (vm.MediaInfo?.IsPlaySupported != true)
                 return;
 
-            // 3a) File rows with supported extension → view
+            // File rows with a supported extension are viewed.
             if (vm.MediaInfo.MediaViewProcessors == MediaViewProcessors.Image)
             {
                 if (ImageViewer.ViewImageCommand.CanExecute(vm))
@@ -977,12 +975,11 @@ namespace ObreVia.UI.ViewModels
             }
             else if (vm.MediaInfo.MediaViewProcessors == MediaViewProcessors.External)
             {
-                // The row is captured here, because the task is built later when the queue runs
-                // the factory.
-                var task = vm;
+                // The row is captured by the factory, because the task is built later when the
+                // queue runs it.
                 TasksList.EnqueueMany(new Func<AbstractFileTaskViewModel>[]
                 {
-                   () => new ExternalViewTaskViewModel(task)
+                   () => new ExternalViewTaskViewModel(vm)
                 });
             }
         }
@@ -1019,7 +1016,7 @@ namespace ObreVia.UI.ViewModels
 
 
             //  open dialog
-            var dlg = _openFilesDilog ?? (_openFilesDilog = GetUploadDialog(false));
+            var dlg = _openFilesDialog ?? (_openFilesDialog = GetUploadDialog(false));
             if (dlg.ShowDialog() == CommonFileDialogResult.Ok &&
                 dlg.FileNames.Any())
             {
@@ -1048,7 +1045,7 @@ namespace ObreVia.UI.ViewModels
             if (CurrentFolder == null || SelectedTenant == null) return;
             if (!IsRequiredAttributesOk()) return;
             //  open dialog
-            var dlg = _openFoldersDilog ?? (_openFoldersDilog = GetUploadDialog(true));
+            var dlg = _openFoldersDialog ?? (_openFoldersDialog = GetUploadDialog(true));
             if (dlg.ShowDialog() == CommonFileDialogResult.Ok &&
                 dlg.FileNames.Any())
             {

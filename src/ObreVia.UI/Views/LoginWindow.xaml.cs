@@ -15,7 +15,7 @@ namespace ObreVia.UI.Views
         /// Set once the server has asked for a code, so later failures clear and refocus the code
         /// box instead of starting the challenge again.
         /// </summary>
-        private bool _isTfaChalange = false;
+        private bool _isTfaChallenge = false;
 
         public event Action? LoginSucceeded;
         private static readonly Regex digitsOnly = DigitsOnly();
@@ -65,7 +65,7 @@ namespace ObreVia.UI.Views
                     return;
                 }
 
-                if (!_isTfaChalange && result?.TFARequired == true)
+                if (!_isTfaChallenge && result?.TFARequired == true)
                 {
                     // From here on the login is sent automatically when six digits are typed, so
                     // the button is hidden.
@@ -73,11 +73,11 @@ namespace ObreVia.UI.Views
                     tfaPanel.Visibility = Visibility.Visible;
                     TwoFaKeyBox.Text = string.Empty;
                     TwoFaKeyBox.Focus();
-                    _isTfaChalange = true;
+                    _isTfaChallenge = true;
                 }
                 else
                 {
-                    if (_isTfaChalange)
+                    if (_isTfaChallenge)
                     {
                         TwoFaKeyBox.Text = string.Empty;
                         TwoFaKeyBox.Focus();

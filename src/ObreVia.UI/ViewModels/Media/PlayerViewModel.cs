@@ -128,15 +128,15 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
         return $"{Fmt(cur)} / {Fmt(len)}";
     }
     
-    private CancellationTokenSource _cancellationToken;
+    private CancellationTokenSource _cancellationTokenSource;
 
     [RelayCommand(AllowConcurrentExecutions=false)]
     private async Task PlayDocumentAsync(DocumentViewModel documentDownload, CancellationToken cancellationToken)
     {
         // Linking the tokens lets both Stop and application shutdown cancel the URL request. The
         // previous document's source is done with, so it is disposed.
-        _cancellationToken?.Dispose();
-        _cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, App.appCancellationTokenSource.Token);
+        _cancellationTokenSource?.Dispose();
+        _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, App.appCancellationTokenSource.Token);
         
         Dispatcher.CurrentDispatcher.Invoke((() =>
         {
@@ -147,7 +147,7 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
         string url = null;
         try
         {
-            url = await ((App)Application.Current).ApiClient!.GetDocumentMediaUrl(documentDownload, _cancellationToken.Token);
+            url = await ((App)Application.Current).ApiClient!.GetDocumentMediaUrl(documentDownload, _cancellationTokenSource.Token);
         }
         catch(Exception e)
         {
@@ -222,7 +222,7 @@ public partial class PlayerViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void Stop()
     {
-        _cancellationToken?.Cancel();
+        _cancellationTokenSource?.Cancel();
         try { _mp.Stop(); } catch { /* ignore */ }
         IsVisible = false;
     }
