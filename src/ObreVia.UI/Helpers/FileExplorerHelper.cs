@@ -16,7 +16,7 @@ namespace ObreVia.UI.Helpers
             {
                 // Use /select parameter to open Explorer and highlight the file
                 string arguments = $"/select,\"{filePath}\"";
-                var _ = Process.Start(new ProcessStartInfo
+                Process.Start(new ProcessStartInfo
                 {
                     FileName = "explorer.exe",
                     Arguments = arguments,
