@@ -90,19 +90,6 @@ namespace ObreVia.Core.API.Cryptography.Decryptors
             return decData.Take(decLength).ToArray();
         }
 
-        protected static byte[] Regroup(byte[] key)
-        {
-            var regroupedKey = new List<byte>();
-            for (int c = 0; c < key.Length; c += 4)
-            {
-                regroupedKey.Add(key[c + 3]);
-                regroupedKey.Add(key[c + 2]);
-                regroupedKey.Add(key[c + 1]);
-                regroupedKey.Add(key[c]);
-            }
-            return regroupedKey.ToArray();
-        }
-
         /// <summary>
         /// Callers should call this after consuming a chunk, or its downloaded bytes stay in
         /// memory.

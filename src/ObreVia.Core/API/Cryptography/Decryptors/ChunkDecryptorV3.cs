@@ -16,9 +16,9 @@ namespace ObreVia.Core.API.Cryptography.Decryptors
         public ChunkDecryptorV3(ApiClient apiClient, byte[] key, Guid documentId, PhysicalDocument physicalDocument, CancellationToken cancellationToken)
             : base(apiClient, key, documentId, physicalDocument, cancellationToken)
         {
-            // Regrouping must happen before any Decrypt call so the key matches the one the
-            // encryptor used.
-            _key = Regroup(_key);
+            // Regrouping must happen before any Decrypt call. The encryptor's own Regroup is used,
+            // so the key matches the one it used.
+            _key = CryptoHelper.Regroup(_key);
         }
 
         public override byte[] Decrypt(byte[] encryptedData, byte[] iv)
